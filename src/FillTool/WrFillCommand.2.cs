@@ -1,0 +1,38 @@
+using System.Drawing;
+using Rhino.Geometry;
+
+namespace WoollyRhino.FillTool
+{
+    // ========================================================================
+    //  DATA CONTRACTS
+    // ========================================================================
+
+    /// <summary>
+    /// Represents a single face from the source mesh.
+    /// Stores centroid and normal in one compact struct.
+    /// </summary>
+    internal struct FaceRecord
+    {
+        public Point3d Centroid;
+        public Vector3d Normal;
+    }
+
+    /// <summary>
+    /// Generated strand data.
+    /// Points and Directions are positions/tangents along the strand,
+    /// together with the strand's root and tip colors.
+    /// </summary>
+    internal struct StrandData
+    {
+        /// <summary>
+        /// Pts and Dirs are parallel arrays, one tangent per point along the strand.
+        /// </summary>
+        public Point3d[] Pts;
+        public Vector3d[] Dirs;
+        /// <summary>
+        /// Root and Tip are the end colours of the strand, separate from its geometry.
+        /// </summary>
+        public Color Root;
+        public Color Tip;
+    }
+}

@@ -1,0 +1,9 @@
+namespace WoollyRhino.ShaveTool
+{
+    // -------------------------------------------------------------------------
+    // Screen-space geometry
+    // -------------------------------------------------------------------------
+
+    /// <summary>A point in screen space.</summary>
+    internal struct ScreenPt { public float X, Y; }
+}
