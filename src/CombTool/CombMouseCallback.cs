@@ -31,7 +31,7 @@ internal sealed class CombMouseCallback : MouseCallback
         _dragViewportId = vp.Id;
         // Fire once immediately so a stationary click still deposits a dot, then
         // suppress Rhino's own click action by cancelling the event.
-        _ctrl.Process(vp, e.ViewportPoint.X, e.ViewportPoint.Y, leftButtonDown: true);
+        _ctrl.Process(vp, e.ViewportPoint.X, e.ViewportPoint.Y, combing: true);
         e.Cancel = true;
     }
 
@@ -44,7 +44,7 @@ internal sealed class CombMouseCallback : MouseCallback
         // the one the stroke started in so the plane stays consistent.
         if (_lmb && vp.Id != _dragViewportId) return;
 
-        _ctrl.Process(vp, e.ViewportPoint.X, e.ViewportPoint.Y, leftButtonDown: _lmb);
+        _ctrl.Process(vp, e.ViewportPoint.X, e.ViewportPoint.Y, combing: _lmb);
         // Hover moves are not cancelled, so Rhino keeps its normal cursor feedback while the
         // button is up.
         if (_lmb) e.Cancel = true; // keep Rhino from also rubber-band selecting
@@ -60,7 +60,7 @@ internal sealed class CombMouseCallback : MouseCallback
         // button held, even when no viewport is available to send the release to.
         _lmb = false;
         if (vp != null)
-            _ctrl.Process(vp, e.ViewportPoint.X, e.ViewportPoint.Y, leftButtonDown: false);
+            _ctrl.Process(vp, e.ViewportPoint.X, e.ViewportPoint.Y, combing: false);
         // The release is cancelled even without a viewport so Rhino never sees half of a click.
         e.Cancel = true;
     }

@@ -226,9 +226,9 @@ namespace WoollyRhino.FillTool
             $"~{(int)(baseArea * strandsPerUnitSquared * defaultDensityScale)} strands at full coverage " +
             $"(density {strandsPerUnitSquared:F2} × scale {defaultDensityScale:F2}).");
 
-        // Strands are counted from the vertex count, which holds only when every strand in the fur
-        // mesh has exactly vertsPerStrand vertices.
-        RhinoApp.WriteLine($"FillFurStrands: {furMesh.Vertices.Count / vertsPerStrand} existing strands, " +
+        // Strands are counted from the vertex count: a ribbon strand has a vertex pair per spine point
+        // and one tip vertex, 2 * vertsPerStrand - 1 in all.
+        RhinoApp.WriteLine($"FillFurStrands: {furMesh.Vertices.Count / (2 * vertsPerStrand - 1)} existing strands, " +
             $"VertsPerStrand={vertsPerStrand}, baseMesh faces={baseMesh.Faces.Count}, " +
             $"DensityScale={defaultDensityScale}, Join={defaultJoin}.");
 
@@ -387,7 +387,7 @@ namespace WoollyRhino.FillTool
                 replacedRhObj.CommitChanges();
             }
             RhinoApp.WriteLine($"FillFurStrands: Joined {newStrands.Count} strand(s) into source. " +
-                               $"Total: {combined.Vertices.Count / vertPerStrand} strands.");
+                               $"Total: {combined.Vertices.Count / (2 * vertPerStrand - 1)} strands.");
         }
         else
         {
