@@ -1,4 +1,5 @@
 using Rhino.Geometry;
+using WoollyRhino.CombTool;
 using Xunit;
 using static WoollyRhino.Tests.Host;
 
@@ -41,5 +42,72 @@ public class CombTests
             else if (after[i].Tip.X > before[i].Tip.X + 0.1 && Math.Abs(after[i].Tip.Y - before[i].Tip.Y) < 0.05) leaned++;
         }
         Assert.True(leaned > 5, output);
+    }
+
+    [Fact]
+    public void Command_EndsWithObjectsShownAndTheBrushOff()
+    {
+        var doc = NewDoc();
+        var fur = AddStrands(doc, Lattice(0.5, 9.5, 1));
+        Frame(doc);
+        Run("wrComb fur Enter " + Drag(doc, new(2, 5, 0), new(3, 5, 0)) + " Esc");
+        Assert.False(doc.Objects.Find(fur.Id).IsHidden);
+        doc.Views.Redraw();
+        Assert.Equal(0, doc.Views.ActiveView.DisplayPipeline.Circles);
+    }
+
+    [Fact]
+    public void Rebuild_KeepsLockedVertices_AndStiffnessHoldsTheBendTowardTheTip()
+    {
+        var verts = Enumerable.Range(0, 9).Select(i => new Point3d(i % 2, 0, i / 2)).ToArray();
+        var bend = new Dictionary<double, double>();
+        foreach (double stiffness in new[] { 0.25, 4.0 })
+        {
+            var sd = new StrandData(verts, lockCount: 2, ringSize: 2) { TipOffset = new Vector3d(2, 0, 0) };
+            sd.Rebuild(stiffness);
+            Assert.Equal(verts[..2], sd.LivePos[..2]);
+            bend[stiffness] = sd.LivePos[3].DistanceTo(verts[3]);
+        }
+        Assert.True(bend[0.25] > 2 * bend[4.0]);
+    }
+
+    [Fact]
+    public void Flatten_LaysStrandsIntoTheBasePlane()
+    {
+        var doc = NewDoc();
+        AddStrands(doc, Lattice(0.5, 9.5, 1));
+        Frame(doc);
+        // Flatten lays a strand down along the way it already leans, so the first stroke combs them over.
+        Run("wrComb fur Enter Radius=2 " + Stroke(doc) + " Enter");
+        var before = Strands(MeshOf(doc, "fur"), 9);
+        Run("wrComb fur Enter BrushEffect=Flatten StrengthMult=20 " + Stroke(doc) + " BrushEffect=View StrengthMult=1.5 Enter");
+        var after = Strands(MeshOf(doc, "fur"), 9);
+        var under = Enumerable.Range(0, before.Length).Where(i => Math.Abs(before[i].Root.Y - 5) < 1).ToArray();
+        Assert.All(under, i => Assert.Equal(before[i].Length, after[i].Length, 3));
+        // The locked root ring stays upright, so a flattened tip lies a little above the base.
+        Assert.True(under.Count(i => before[i].Tip.Z > 1.5 && after[i].Tip.Z < 0.5) >= under.Length / 4);
+    }
+
+    [Fact]
+    public void Undo_RestoresTheStrokeBefore()
+    {
+        var doc = NewDoc();
+        AddStrands(doc, Lattice(0.5, 9.5, 1));
+        Frame(doc);
+        var before = Strands(MeshOf(doc, "fur"), 9);
+        Assert.Contains("Undo — 0 stroke(s) remaining", Run("wrComb fur Enter Radius=2 " + Stroke(doc) + " Undo Enter"));
+        var after = Strands(MeshOf(doc, "fur"), 9);
+        Assert.Equal(before.Select(s => s.Tip), after.Select(s => s.Tip));
+    }
+
+    [Fact]
+    public void BaseAwayFromTheRoots_IsAskedFor()
+    {
+        var doc = NewDoc();
+        AddStrands(doc, Lattice(50, 52, 1));
+        string output = Run("wrComb fur Enter fur base Enter");
+        Assert.Contains("couldn't auto-detect the base — please select it.", output);
+        Assert.Contains("fur cannot be picked here.", output);
+        Assert.Contains("Base = \"base\" (selected)", output);
     }
 }
