@@ -20,15 +20,10 @@ public class CombTests
         return list.ToArray();
     }
 
-    /// <summary>A drag along y = 5 from x = 1 to x = 9, a pixel event every half unit.</summary>
-    static string Stroke(Rhino.RhinoDoc doc, double y = 5) => Drag(doc, Enumerable.Range(2, 17).Select(i => new Point3d(i * 0.5, y, 0)).ToArray());
-
     [Fact]
     public void Drag_LeansStrandsUnderTheStrokeAndKeepsTheirLength()
     {
-        var doc = NewDoc();
-        AddStrands(doc, Lattice(0.5, 9.5, 1));
-        Frame(doc);
+        var doc = DocWithFur();
         var before = Strands(MeshOf(doc, "fur"), 9);
         string output = Run("wrComb fur Enter Radius=2 " + Stroke(doc) + " Enter");
         Assert.Contains("Base = \"base\" (auto-detected)", output);
@@ -47,9 +42,8 @@ public class CombTests
     [Fact]
     public void Command_EndsWithObjectsShownAndTheBrushOff()
     {
-        var doc = NewDoc();
-        var fur = AddStrands(doc, Lattice(0.5, 9.5, 1));
-        Frame(doc);
+        var doc = DocWithFur();
+        var fur = Named(doc, "fur");
         Run("wrComb fur Enter " + Drag(doc, new(2, 5, 0), new(3, 5, 0)) + " Esc");
         Assert.False(doc.Objects.Find(fur.Id).IsHidden);
         doc.Views.Redraw();
@@ -74,9 +68,7 @@ public class CombTests
     [Fact]
     public void Flatten_LaysStrandsIntoTheBasePlane()
     {
-        var doc = NewDoc();
-        AddStrands(doc, Lattice(0.5, 9.5, 1));
-        Frame(doc);
+        var doc = DocWithFur();
         // Flatten lays a strand down along the way it already leans, so the first stroke combs them over.
         Run("wrComb fur Enter Radius=2 " + Stroke(doc) + " Enter");
         var before = Strands(MeshOf(doc, "fur"), 9);
@@ -91,9 +83,7 @@ public class CombTests
     [Fact]
     public void Undo_RestoresTheStrokeBefore()
     {
-        var doc = NewDoc();
-        AddStrands(doc, Lattice(0.5, 9.5, 1));
-        Frame(doc);
+        var doc = DocWithFur();
         var before = Strands(MeshOf(doc, "fur"), 9);
         Assert.Contains("Undo — 0 stroke(s) remaining", Run("wrComb fur Enter Radius=2 " + Stroke(doc) + " Undo Enter"));
         var after = Strands(MeshOf(doc, "fur"), 9);

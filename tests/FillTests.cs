@@ -13,15 +13,9 @@ public class FillTests
     // Strands made by AddStrands: 4 segments, so 9 vertices a strand.
     const int PerStrand = 9;
 
-    static string Stroke(RhinoDoc doc) => Drag(doc, Enumerable.Range(2, 13).Select(i => new Point3d(i * 0.5, 5, 0)).ToArray());
+    static string Stroke(RhinoDoc doc) => Host.Stroke(doc, 13);
 
-    static RhinoDoc DocWithFur()
-    {
-        var doc = NewDoc();
-        AddStrands(doc, Lattice(0.5, 9.5, 3));
-        Frame(doc);
-        return doc;
-    }
+    static RhinoDoc DocWithFur() => Host.DocWithFur(3);
 
     [Fact]
     public void Fill_JoinsNewStrandsToTheSource_AndRestampsIt()

@@ -58,6 +58,19 @@ static class Host
         return doc.Objects.Find(doc.Objects.AddMesh(m, attr));
     }
 
+    /// <summary>The base grid with upright strands rooted every <paramref name="step"/> units, the view framed on them.</summary>
+    public static RhinoDoc DocWithFur(double step = 1, Color? root = null, Color? tip = null)
+    {
+        var doc = NewDoc();
+        AddStrands(doc, Lattice(0.5, 9.5, step), root: root, tip: tip);
+        Frame(doc);
+        return doc;
+    }
+
+    /// <summary>A drag along y = 5 from x = 1, a pixel event every half unit.</summary>
+    public static string Stroke(RhinoDoc doc, int events = 17) =>
+        Drag(doc, Enumerable.Range(2, events).Select(i => new Point3d(i * 0.5, 5, 0)).ToArray());
+
     public static IEnumerable<Point3d> Lattice(double from, double to, double step)
     {
         for (double y = from; y <= to + 1e-9; y += step)

@@ -12,22 +12,12 @@ public class ShaveTests
     const int PerStrand = 9;
     static readonly Color Root = Color.FromArgb(40, 25, 10), Tip = Color.FromArgb(210, 180, 130);
 
-    static string Stroke(RhinoDoc doc) => Drag(doc, Enumerable.Range(2, 17).Select(i => new Point3d(i * 0.5, 5, 0)).ToArray());
-
-    static RhinoDoc DocWithFur()
-    {
-        var doc = NewDoc();
-        AddStrands(doc, Lattice(0.5, 9.5, 1), root: Root, tip: Tip);
-        Frame(doc);
-        return doc;
-    }
-
     static Point3d[] Roots(Mesh m) => Enumerable.Range(0, m.Vertices.Count / PerStrand).Select(k => (Point3d)m.Vertices[k * PerStrand]).ToArray();
 
     [Fact]
     public void Drag_RemovesTheStrandsUnderIt_AndKeepsTheRestWithTheirColours()
     {
-        var doc = DocWithFur();
+        var doc = DocWithFur(root: Root, tip: Tip);
         string output = Run("wrShave fur Enter Radius=1 " + Stroke(doc) + " Draw Enter");
         Assert.Contains("lines ", output);
         var m = MeshOf(doc, "fur");

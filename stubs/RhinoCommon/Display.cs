@@ -5,6 +5,23 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
+    /// <summary>The enabled conduits or callbacks, in the order they were enabled.</summary>
+    sealed class EnabledSet<T>
+    {
+        readonly List<T> _items = new();
+        public bool Contains(T item) { lock (_items) return _items.Contains(item); }
+        public T[] Snapshot() { lock (_items) return _items.ToArray(); }
+
+        public void Set(T item, bool on)
+        {
+            lock (_items)
+            {
+                _items.Remove(item);
+                if (on) _items.Add(item);
+            }
+        }
+    }
+
     public enum PointStyle { Simple, X, RoundSimple }
 
     public class DisplayPipelineAttributes
@@ -85,22 +102,8 @@ namespace Rhino.Display
 
     public abstract class DisplayConduit
     {
-        static readonly List<DisplayConduit> Enabled_ = new();
-        bool _enabled;
-
-        public bool Enabled
-        {
-            get => _enabled;
-            set
-            {
-                lock (Enabled_)
-                {
-                    _enabled = value;
-                    Enabled_.Remove(this);
-                    if (value) Enabled_.Add(this);
-                }
-            }
-        }
+        static readonly EnabledSet<DisplayConduit> All = new();
+        public bool Enabled { get => All.Contains(this); set => All.Set(this, value); }
 
         protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
         protected virtual void PostDrawObjects(DrawEventArgs e) { }
@@ -109,8 +112,7 @@ namespace Rhino.Display
         /// <summary>One frame: every enabled conduit, in the order they were enabled.</summary>
         internal static void DrawFrame(RhinoViewport vp, RhinoDoc doc)
         {
-            DisplayConduit[] conduits;
-            lock (Enabled_) conduits = Enabled_.ToArray();
+            var conduits = All.Snapshot();
             var box = new CalculateBoundingBoxEventArgs(vp, doc);
             foreach (var c in conduits) c.CalculateBoundingBox(box);
             var e = new DrawEventArgs(vp, doc);
@@ -196,6 +198,8 @@ namespace Rhino.Display
 
 namespace Rhino.UI
 {
+    using Rhino.Display;
+
     public enum MouseButton { None, Left, Right, Middle }
 
     public class MouseCallbackEventArgs : EventArgs
@@ -212,22 +216,8 @@ namespace Rhino.UI
 
     public abstract class MouseCallback
     {
-        static readonly List<MouseCallback> Enabled_ = new();
-        bool _enabled;
-
-        public bool Enabled
-        {
-            get => _enabled;
-            set
-            {
-                lock (Enabled_)
-                {
-                    _enabled = value;
-                    Enabled_.Remove(this);
-                    if (value) Enabled_.Add(this);
-                }
-            }
-        }
+        static readonly EnabledSet<MouseCallback> All = new();
+        public bool Enabled { get => All.Contains(this); set => All.Set(this, value); }
 
         protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }
         protected virtual void OnMouseMove(MouseCallbackEventArgs e) { }
@@ -236,9 +226,7 @@ namespace Rhino.UI
         /// <summary>Hands one mouse event (0 down, 1 move, 2 up) to every enabled callback.</summary>
         internal static void Send(int kind, Rhino.Display.RhinoView view, System.Drawing.Point point)
         {
-            MouseCallback[] all;
-            lock (Enabled_) all = Enabled_.ToArray();
-            foreach (var cb in all)
+            foreach (var cb in All.Snapshot())
             {
                 var e = new MouseCallbackEventArgs(view, MouseButton.Left, point);
                 if (kind == 0) cb.OnMouseDown(e);
