@@ -42,7 +42,6 @@ namespace Rhino
         public static event EventHandler EscapeKeyPressed { add { } remove { } }
 
         public static void WriteLine(string message) => Console.WriteLine(message);
-        public static void Write(string message) => Console.Write(message);
 
         /// <summary>Gives pending work its turn; typed input has no key events to pump.</summary>
         public static void Wait() { }

@@ -48,11 +48,8 @@ namespace Rhino.Collections
         public bool ContainsKey(string key) => _items.ContainsKey(key);
         public void Set(string key, int value) => _items[key] = value;
         public void Set(string key, double value) => _items[key] = value;
-        public void Set(string key, bool value) => _items[key] = value;
-        public void Set(string key, string value) => _items[key] = value;
         public int GetInteger(string key, int defaultValue) => _items.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public double GetDouble(string key, double defaultValue) => _items.TryGetValue(key, out var v) && v is double d ? d : defaultValue;
-        public string GetString(string key, string defaultValue) => _items.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public ArchivableDictionary Clone()
         {
             var c = new ArchivableDictionary();

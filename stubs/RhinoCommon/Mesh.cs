@@ -230,7 +230,7 @@ namespace Rhino.Geometry.Collections
     {
         internal readonly List<Point3f> Items = new();
         public int Count => Items.Count;
-        public Point3f this[int i] { get => Items[i]; set => Items[i] = value; }
+        public Point3f this[int i] => Items[i];
         public int Add(Point3f p) { Items.Add(p); return Items.Count - 1; }
         public int Add(Point3d p) => Add((float)p.X, (float)p.Y, (float)p.Z);
         public int Add(float x, float y, float z) => Add(new Point3f(x, y, z));
@@ -263,7 +263,7 @@ namespace Rhino.Geometry.Collections
         internal readonly List<Vector3f> Items = new();
         internal MeshVertexNormalList(Mesh mesh) { _mesh = mesh; }
         public int Count => Items.Count;
-        public Vector3f this[int i] { get => Items[i]; set => Items[i] = value; }
+        public Vector3f this[int i] => Items[i];
         public int Add(Vector3f n) { Items.Add(n); return Items.Count - 1; }
         public bool SetNormal(int i, Vector3f n) { Items[i] = n; return true; }
 
