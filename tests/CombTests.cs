@@ -7,15 +7,15 @@ namespace WoollyRhino.Tests;
 
 public class CombTests
 {
-    static (Point3d Root, Point3d Tip, double Length)[] Strands(Mesh m, int perStrand)
+    static (Point3d Root, Point3d Tip, double Length)[] Strands(Mesh m)
     {
         var list = new List<(Point3d, Point3d, double)>();
-        for (int b = 0; b < m.Vertices.Count; b += perStrand)
+        for (int b = 0; b < m.Vertices.Count; b += PerStrand)
         {
             double len = 0;
             // Rings turn rigidly about the right-hand vertex of the ring before, so that chain keeps its length.
-            for (int i = 3; i <= perStrand; i += 2) len += ((Point3d)m.Vertices[b + i - 2]).DistanceTo(m.Vertices[b + Math.Min(i, perStrand - 1)]);
-            list.Add((m.Vertices[b], m.Vertices[b + perStrand - 1], len));
+            for (int i = 3; i <= PerStrand; i += 2) len += ((Point3d)m.Vertices[b + i - 2]).DistanceTo(m.Vertices[b + Math.Min(i, PerStrand - 1)]);
+            list.Add((m.Vertices[b], m.Vertices[b + PerStrand - 1], len));
         }
         return list.ToArray();
     }
@@ -24,10 +24,10 @@ public class CombTests
     public void Drag_LeansStrandsUnderTheStrokeAndKeepsTheirLength()
     {
         var doc = DocWithFur();
-        var before = Strands(MeshOf(doc, "fur"), 9);
+        var before = Strands(MeshOf(doc, "fur"));
         string output = Run("wrComb fur Enter Radius=2 " + Stroke(doc) + " Enter");
         Assert.Contains("Base = \"base\" (auto-detected)", output);
-        var after = Strands(MeshOf(doc, "fur"), 9);
+        var after = Strands(MeshOf(doc, "fur"));
         int leaned = 0;
         for (int i = 0; i < before.Length; i++)
         {
@@ -71,9 +71,9 @@ public class CombTests
         var doc = DocWithFur();
         // Flatten lays a strand down along the way it already leans, so the first stroke combs them over.
         Run("wrComb fur Enter Radius=2 " + Stroke(doc) + " Enter");
-        var before = Strands(MeshOf(doc, "fur"), 9);
+        var before = Strands(MeshOf(doc, "fur"));
         Run("wrComb fur Enter BrushEffect=Flatten StrengthMult=20 " + Stroke(doc) + " BrushEffect=View StrengthMult=1.5 Enter");
-        var after = Strands(MeshOf(doc, "fur"), 9);
+        var after = Strands(MeshOf(doc, "fur"));
         var under = Enumerable.Range(0, before.Length).Where(i => Math.Abs(before[i].Root.Y - 5) < 1).ToArray();
         Assert.All(under, i => Assert.Equal(before[i].Length, after[i].Length, 3));
         // The locked root ring stays upright, so a flattened tip lies a little above the base.
@@ -84,9 +84,9 @@ public class CombTests
     public void Undo_RestoresTheStrokeBefore()
     {
         var doc = DocWithFur();
-        var before = Strands(MeshOf(doc, "fur"), 9);
+        var before = Strands(MeshOf(doc, "fur"));
         Assert.Contains("Undo — 0 stroke(s) remaining", Run("wrComb fur Enter Radius=2 " + Stroke(doc) + " Undo Enter"));
-        var after = Strands(MeshOf(doc, "fur"), 9);
+        var after = Strands(MeshOf(doc, "fur"));
         Assert.Equal(before.Select(s => s.Tip), after.Select(s => s.Tip));
     }
 

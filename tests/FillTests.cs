@@ -10,9 +10,6 @@ namespace WoollyRhino.Tests;
 
 public class FillTests
 {
-    // Strands made by AddStrands: 4 segments, so 9 vertices a strand.
-    const int PerStrand = 9;
-
     static string Stroke(RhinoDoc doc) => Host.Stroke(doc, 13);
 
     static RhinoDoc DocWithFur() => Host.DocWithFur(3);

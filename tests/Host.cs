@@ -12,6 +12,9 @@ namespace WoollyRhino.Tests;
 
 static class Host
 {
+    /// <summary>Vertices of one strand made by AddStrands with its default 4 segments.</summary>
+    public const int PerStrand = 9;
+
     static Host() => RhinoApp.LoadPlugIn(typeof(WoollyRhinoPlugIn).Assembly);
 
     /// <summary>A fresh document holding a flat n x n grid of unit quads on z = 0 named "base", faces turned to +Z.</summary>

@@ -9,7 +9,6 @@ namespace WoollyRhino.Tests;
 
 public class ShaveTests
 {
-    const int PerStrand = 9;
     static readonly Color Root = Color.FromArgb(40, 25, 10), Tip = Color.FromArgb(210, 180, 130);
 
     static Point3d[] Roots(Mesh m) => Enumerable.Range(0, m.Vertices.Count / PerStrand).Select(k => (Point3d)m.Vertices[k * PerStrand]).ToArray();

@@ -47,8 +47,7 @@ namespace Rhino.Display
 
     public class DisplayMaterial
     {
-        public Color Diffuse { get; }
-        public DisplayMaterial(Color diffuse) { Diffuse = diffuse; }
+        public DisplayMaterial(Color diffuse) { }
     }
 
     /// <summary>Records what one frame drew: each mesh with the call used, and counts of the rest.</summary>

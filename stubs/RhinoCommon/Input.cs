@@ -243,13 +243,12 @@ namespace Rhino.Input.Custom
 
     public class GetPointMouseEventArgs : EventArgs
     {
-        internal GetPointMouseEventArgs(RhinoViewport vp, Point3d point, Point windowPoint, bool leftButtonDown)
+        internal GetPointMouseEventArgs(RhinoViewport vp, Point3d point, bool leftButtonDown)
         {
-            Viewport = vp; Point = point; WindowPoint = windowPoint; LeftButtonDown = leftButtonDown;
+            Viewport = vp; Point = point; LeftButtonDown = leftButtonDown;
         }
         public RhinoViewport Viewport { get; }
         public Point3d Point { get; }
-        public Point WindowPoint { get; }
         public bool LeftButtonDown { get; }
     }
 
@@ -260,7 +259,7 @@ namespace Rhino.Input.Custom
         protected virtual void OnMouseMove(GetPointMouseEventArgs e) { }
 
         internal void Move(RhinoViewport vp, Point pixel, bool leftButtonDown) =>
-            OnMouseMove(new GetPointMouseEventArgs(vp, vp.ClientToWorld(pixel.X, pixel.Y), pixel, leftButtonDown));
+            OnMouseMove(new GetPointMouseEventArgs(vp, vp.ClientToWorld(pixel.X, pixel.Y), leftButtonDown));
     }
 
     public class GetObject : GetBaseClass
