@@ -39,6 +39,32 @@ public class CombTests
         Assert.True(leaned > 5, output);
     }
 
+    static int Leaned((Point3d Root, Point3d Tip, double Length)[] before, Mesh after) =>
+        Strands(after).Where((s, i) => s.Tip.DistanceTo(before[i].Tip) > 0.1).Count();
+
+    [Fact]
+    public void StrokeStartingOnHair_GoesOnCombingBetweenTheStrands()
+    {
+        var doc = DocWithFur();
+        var before = Strands(MeshOf(doc, "fur"));
+        // The press lands on a strand, so the brush starts on hair; the rest of the stroke runs between the rows.
+        var path = Enumerable.Range(5, 8).Select(i => new Point3d(i * 0.5, 5, 0)).Prepend(new Point3d(2.5, 4.5, 0)).ToArray();
+        Run("wrComb fur Enter Radius=2 Strength=Constant " + Drag(doc, path) + " Enter");
+        Assert.True(Leaned(before, MeshOf(doc, "fur")) > 5);
+    }
+
+    [Fact]
+    public void Release_WhileTheWorkerStillCombs_CommitsItsJob()
+    {
+        var doc = NewDoc();
+        AddStrands(doc, Lattice(0.5, 9.5, 0.1));
+        Frame(doc);
+        var before = Strands(MeshOf(doc, "fur"));
+        // Thousands of strands under a wide brush keep the stroke's one job running past the release 15 ms on.
+        Run("wrComb fur Enter Radius=3 Strength=Constant " + Drag(doc, new(3, 5, 0), new(5, 5, 0)) + " Enter");
+        Assert.True(Leaned(before, MeshOf(doc, "fur")) > 100);
+    }
+
     [Fact]
     public void Command_EndsWithObjectsShownAndTheBrushOff()
     {
@@ -63,6 +89,11 @@ public class CombTests
             bend[stiffness] = sd.LivePos[3].DistanceTo(verts[3]);
         }
         Assert.True(bend[0.25] > 2 * bend[4.0]);
+        // A strand of no more vertices than a ring keeps its root and swings the rest.
+        var shortStrand = new StrandData(verts[..3], lockCount: 2, ringSize: 3) { TipOffset = new Vector3d(2, 0, 0) };
+        shortStrand.Rebuild(1);
+        Assert.Equal(verts[0], shortStrand.LivePos[0]);
+        Assert.True(shortStrand.LivePos[2].X > 0.5);
     }
 
     [Fact]

@@ -77,6 +77,8 @@ namespace WoollyRhino.CombTool
         private readonly Thread _brushThread;
         private readonly BlockingCollection<BrushJob> _jobQueue = new BlockingCollection<BrushJob>(4);
         private volatile bool _workerRunning = true;
+        // Jobs queued or running; DrainWorker waits for it to reach zero.
+        private int _pendingJobs;
 
         private long _lastRedrawTick;
         private const long RedrawIntervalMs = 33;
@@ -188,9 +190,8 @@ namespace WoollyRhino.CombTool
 
         private void DrainWorker()
         {
-            // This waits until the queue is empty. A job already taken by the worker may still be
-            // running when it returns.
-            while (_jobQueue.Count > 0)
+            // This waits until the queue is empty and the job the worker took last has finished.
+            while (Volatile.Read(ref _pendingJobs) > 0)
                 Thread.Sleep(5);
         }
 
@@ -303,9 +304,11 @@ namespace WoollyRhino.CombTool
             DrainWorker();
             RestoreHairObjects();
 
-            // A stroke that changed nothing tears down the preview without opening an undo record.
+            // A stroke that changed nothing drops its undo snapshot and tears down the preview
+            // without opening an undo record.
             if (_dirtyObjects.Count == 0)
             {
+                _undoStack.Pop();
                 _conduit.ShowPreview = false;
                 _conduit.PreviewMeshes = null;
                 _previewMeshes = null;
@@ -765,8 +768,8 @@ namespace WoollyRhino.CombTool
                 bool effValid = false;
 
                 // Hair wins only when it lies nearer than the base surface. Once the brush is on
-                // hair, it stays at the smoothed center when hair is briefly lost, so it does not
-                // drop through to the skin.
+                // hair, it follows the cursor at the smoothed center's depth when hair is lost, so
+                // it does not drop through to the skin.
                 if (hairFound && hairDepth < baseDepth - 1e-6)
                 {
                     effCenter = hairPoint;
@@ -775,9 +778,9 @@ namespace WoollyRhino.CombTool
                     _lastOnHair = true;
                     _lastBaseDepth = hairDepth;
                 }
-                else if (_lastOnHair && _smoothCenter.IsValid)
+                else if (_lastOnHair && _smoothCenter.IsValid &&
+                         ViewPlanePoint(vp, cursorPx, cursorPy, CameraDepth(vp, _smoothCenter), out effCenter))
                 {
-                    effCenter = _smoothCenter;
                     effNormal = baseHit ? baseHitInfo.Normal : vp.CameraDirection;
                     effValid = true;
                 }
@@ -904,9 +907,11 @@ namespace WoollyRhino.CombTool
                     // The queue holds at most 4 jobs. When it is full, the oldest job is dropped
                     // so the newest cursor position is always processed and the brush never blocks
                     // the UI thread.
+                    Interlocked.Increment(ref _pendingJobs);
                     if (!_jobQueue.TryAdd(job))
                     {
-                        _jobQueue.TryTake(out _);
+                        if (_jobQueue.TryTake(out _))
+                            Interlocked.Decrement(ref _pendingJobs);
                         _jobQueue.TryAdd(job);
                     }
                 }
@@ -941,6 +946,7 @@ namespace WoollyRhino.CombTool
                 if (!_workerRunning)
                     return;
                 try { ProcessJob(job); } catch { }
+                finally { Interlocked.Decrement(ref _pendingJobs); }
             }
         }
 

@@ -126,21 +126,21 @@ internal sealed class PreviewMesh
     {
         if (_anyDirty)
         {
-            // The lock serialises flushes between draw calls; writers do not take it, so a slot
-            // written mid-flush stays dirty or is picked up next frame.
+            // The lock serialises flushes between draw calls; writers do not take it. Each flag is
+            // cleared before its copy, so a slot written mid-flush stays dirty for the next frame.
             lock (_flushLock)
             {
+                _anyDirty = false;
                 MeshVertexList dv = _drawMesh.Vertices;
                 for (int slot = 0; slot < _slotDirty.Length; slot++)
                 {
                     if (!_slotDirty[slot]) continue;
+                    _slotDirty[slot] = false;
                     int vs = _previewStart[slot];
                     int vc = _previewCount[slot];
                     for (int i = 0; i < vc; i++)
                         dv.SetVertex(vs + i, _shadow[vs + i]);
-                    _slotDirty[slot] = false;
                 }
-                _anyDirty = false;
                 // Normals are recomputed for the whole draw mesh after any change, so shading
                 // follows the bent strands.
                 _drawMesh.Normals.ComputeNormals();

@@ -31,9 +31,9 @@ internal sealed class StrandData
         int rem = lc % RingSize;
         lc = rem == 0 ? lc : lc + (RingSize - rem);
         // If the rounded lock reaches the vertex count, the last RingSize vertices stay free so at
-        // least one ring can move; a strand shorter than RingSize would give a negative lock count
-        // here.
-        LockCount = lc >= n ? n - RingSize : lc;
+        // least one ring can move; the root always stays locked, as Rebuild pivots on it, so a
+        // strand of no more than RingSize vertices moves all but its root.
+        LockCount = lc >= n ? Math.Max(1, n - RingSize) : lc;
         OrigPos   = (Point3d[])verts.Clone();
         LivePos   = (Point3d[])verts.Clone();
         double len = 0;
