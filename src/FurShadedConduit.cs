@@ -36,6 +36,8 @@ public sealed class FurShadedConduit : DisplayConduit
             // Selected objects are skipped, which leaves their appearance to Rhino's own selection
             // drawing.
             if (ro == null || ro.IsDeleted || ro.IsHidden || ro.IsSelected(false) != 0) continue;
+            // Objects on a layer that is turned off are not drawn either.
+            if (doc.Layers[ro.Attributes.LayerIndex] is Layer objLayer && !objLayer.IsVisible) continue;
             // Only meshes that carry vertex colours are drawn; anything else has nothing for
             // false-colour drawing to show.
             if (!(ro.Geometry is Rhino.Geometry.Mesh m) || m.VertexColors.Count == 0) continue;

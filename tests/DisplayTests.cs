@@ -44,6 +44,7 @@ public class DisplayTests
     [InlineData("fur layer without colours", false)]
     [InlineData("selected", false)]
     [InlineData("hidden", false)]
+    [InlineData("layer off", false)]
     [InlineData("Rendered", false)]
     [InlineData("Raytraced", false)]
     [InlineData("Wireframe", false)]
@@ -60,6 +61,7 @@ public class DisplayTests
         };
         if (situation == "selected") o.Select(true);
         if (situation == "hidden") doc.Objects.Hide(o.Id, false);
+        if (situation == "layer off") doc.Layers[o.Attributes.LayerIndex].IsVisible = false;
         doc.Views.ActiveView.ActiveViewport.DisplayMode = DisplayModeDescription.FindByName(situation) ?? DisplayModeDescription.FindByName("Shaded");
         Assert.Equal(drawn, Frame(doc).Any(d => d.Mesh == o.Geometry));
     }

@@ -157,6 +157,7 @@ namespace Rhino.DocObjects
     {
         public string Name { get; set; }
         public int Index { get; internal set; }
+        public bool IsVisible { get; set; } = true;
     }
 
     public class Material
