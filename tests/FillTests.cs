@@ -49,6 +49,16 @@ public class FillTests
     }
 
     [Fact]
+    public void SurfaceRibbons_LieAcrossTheBaseNormal()
+    {
+        var doc = DocWithFur();
+        Run("wrFill fur Enter Curl=0.5 RibbonMode=2 base Radius=1.5 " + Stroke(doc) + " Enter");
+        var m = MeshOf(doc, "fur");
+        Assert.True(m.Vertices.Count > 16 * PerStrand);
+        Assert.All(SideRises(m, PerStrand, 16 * PerStrand), rise => Assert.Equal(0, rise, 6));
+    }
+
+    [Fact]
     public void Undo_RemovesTheLastStroke()
     {
         var doc = DocWithFur();

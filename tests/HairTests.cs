@@ -30,6 +30,16 @@ public class HairTests
     }
 
     [Fact]
+    public void SurfaceRibbons_LieAcrossTheBaseNormal()
+    {
+        var doc = NewDoc();
+        // Wind bends the strands out of one plane; RibbonMode 2 (Surface) is the default.
+        Run("wrHair base Density=0.5 WindX=1 Enter");
+        var m = (Mesh)Assert.Single(Fur(doc)).Geometry;
+        Assert.All(SideRises(m, 17), rise => Assert.Equal(0, rise, 6));
+    }
+
+    [Fact]
     public void Options_AreRangeChecked_SavedAsNextDefaults_AndTheSeedRepeats()
     {
         var doc = NewDoc();

@@ -74,6 +74,11 @@ static class Host
     public static string Stroke(RhinoDoc doc, int events = 17) =>
         Drag(doc, Enumerable.Range(2, events).Select(i => new Point3d(i * 0.5, 5, 0)).ToArray());
 
+    /// <summary>The rise along Z across each vertex pair of the ribbon strands of <paramref name="per"/> vertices from vertex <paramref name="from"/> on.</summary>
+    public static IEnumerable<double> SideRises(Mesh m, int per, int from = 0) =>
+        Enumerable.Range(0, (m.Vertices.Count - from) / per).SelectMany(s => Enumerable.Range(0, per / 2)
+            .Select(k => (double)m.Vertices[from + s * per + 2 * k + 1].Z - m.Vertices[from + s * per + 2 * k].Z));
+
     public static IEnumerable<Point3d> Lattice(double from, double to, double step)
     {
         for (double y = from; y <= to + 1e-9; y += step)

@@ -430,10 +430,11 @@ namespace WoollyRhino.FillTool
             else                along = pts[k + 1] - pts[k - 1];
             along.Unitize();
 
-            // Mode 2 takes the side from the stored strand direction; modes 0 and 1 both use world
-            // Z here, so Camera mode gives the same result as WorldZ in this builder.
+            // Mode 2 takes the side from the surface normal stored as the root's direction; modes 0
+            // and 1 both use world Z here, so Camera mode gives the same result as WorldZ in this
+            // builder.
             Vector3d side = ribbonMode == 2
-                            ? Vector3d.CrossProduct(along, dirs[k])
+                            ? Vector3d.CrossProduct(along, dirs[0])
                             : Vector3d.CrossProduct(along, Vector3d.ZAxis);
             // When the direction runs parallel to the reference axis the cross product is zero and
             // world X is used in its place.

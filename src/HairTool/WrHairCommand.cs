@@ -374,8 +374,9 @@ namespace WoollyRhino.HairTool
                     Point3d start;
                     Vector3d normal;
 
-                    // Random point + interpolated normal on mesh face
-                    if (fIsQuad[tri] && rh.NextDouble() > 0.5)
+                    // Random point + interpolated normal on mesh face; a quad's ACD half is taken in
+                    // proportion to its share of the quad's area.
+                    if (fIsQuad[tri] && rh.NextDouble() > TriArea(pa, pb, pc) / faceAreas[tri])
                     {
                         var lq = SampleTriangle(pa, pc, verts[fD[tri]],
                                               na, nc, norms[fD[tri]], rh);
@@ -445,7 +446,7 @@ namespace WoollyRhino.HairTool
                         switch (ribbon)
                         {
                             case 1: binorm = Vector3d.CrossProduct(tangent, cameraDir); break;
-                            case 2: binorm = Vector3d.CrossProduct(tangent, dirList[v]); break;
+                            case 2: binorm = Vector3d.CrossProduct(tangent, dirList[0]); break;
                             default: binorm = Vector3d.CrossProduct(tangent, Vector3d.ZAxis); break;
                         }
                         // The chosen up direction can be parallel to the tangent; X is the
