@@ -3,20 +3,6 @@ using Rhino.Geometry;
 
 namespace WoollyRhino.FillTool
 {
-    // ========================================================================
-    //  DATA CONTRACTS
-    // ========================================================================
-
-    /// <summary>
-    /// Represents a single face from the source mesh.
-    /// Stores centroid and normal in one compact struct.
-    /// </summary>
-    internal struct FaceRecord
-    {
-        public Point3d Centroid;
-        public Vector3d Normal;
-    }
-
     /// <summary>
     /// Generated strand data.
     /// Points and Directions are positions/tangents along the strand,
