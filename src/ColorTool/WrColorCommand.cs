@@ -228,10 +228,10 @@ namespace WoollyRhino.ColorTool
                 return lbl;
             }
 
-            var lblCurRootSw = MakeSwatch(curRoot);
-            var lblCurRootHex = MakeHex(curRoot);
-            var lblCurTipSw = MakeSwatch(curTip);
-            var lblCurTipHex = MakeHex(curTip);
+            var curRootSwatch = MakeSwatch(curRoot);
+            var curRootHex = MakeHex(curRoot);
+            var curTipSwatch = MakeSwatch(curTip);
+            var curTipHex = MakeHex(curTip);
 
             var newRootSwatch = MakeSwatch(tmpNewRoot);
             var newRootHex = MakeHex(tmpNewRoot);
@@ -290,13 +290,13 @@ namespace WoollyRhino.ColorTool
                 })));
             tc.Rows.Add(new Eto.Forms.TableRow(
                 NewRowLabel("Current Root"),
-                new Eto.Forms.TableCell(lblCurRootSw, false),
-                new Eto.Forms.TableCell(lblCurRootHex, false),
+                new Eto.Forms.TableCell(curRootSwatch, false),
+                new Eto.Forms.TableCell(curRootHex, false),
                 new Eto.Forms.TableCell(new Eto.Forms.Panel { Width = 56 }, false)));
             tc.Rows.Add(new Eto.Forms.TableRow(
                 NewRowLabel("Current Tip"),
-                new Eto.Forms.TableCell(lblCurTipSw, false),
-                new Eto.Forms.TableCell(lblCurTipHex, false),
+                new Eto.Forms.TableCell(curTipSwatch, false),
+                new Eto.Forms.TableCell(curTipHex, false),
                 new Eto.Forms.TableCell(new Eto.Forms.Panel { Width = 56 }, false)));
 
             tc.Rows.Add(new Eto.Forms.TableRow(new Eto.Forms.TableCell(MakeDivider(), true)));
@@ -338,8 +338,6 @@ namespace WoollyRhino.ColorTool
 
             if (applied)
             {
-                curRoot = curRoot;
-                curTip = curTip;
                 newRoot = tmpNewRoot;
                 newTip = tmpNewTip;
             }
