@@ -285,10 +285,10 @@ namespace WoollyRhino.HairTool
             List<Polyline> hairSpines = null;
 
             // ---------------------------------------------------------
-            // PreviewThread — generates all strands and ribbon meshes.
+            // GenerateHair — generates all strands and ribbon meshes.
             // Returns the combined mesh, the spines, and whether Esc cancelled.
             // ---------------------------------------------------------
-            (Mesh mesh, List<Polyline> spines, bool cancelled) PreviewThread()
+            (Mesh mesh, List<Polyline> spines, bool cancelled) GenerateHair()
             {
                 double dens = Math.Max(density, 0.001);
                 double len = Math.Max(length, 0.001);
@@ -356,18 +356,18 @@ namespace WoollyRhino.HairTool
                     if (Volatile.Read(ref cancelFlag) != 0) return;
 
                     // Per-strand Random instances (deterministic)
-                    Random rh = new Random(seedVal * 73856093 + h * 19349663 + 1);
-                    Random re = new Random(seedVal * 73856093 + h * 83492791);
+                    Random placeRng = new Random(seedVal * 73856093 + h * 19349663 + 1);
+                    Random shapeRng = new Random(seedVal * 73856093 + h * 83492791);
 
                     // Pick face via CDF binary search
-                    double u = rh.NextDouble();
+                    double u = placeRng.NextDouble();
                     // A draw of u falls in the first CDF bucket whose cumulative value is >= u; a
                     // negative result is the bitwise complement of that insertion point. Clamping
                     // covers u landing past the last value when rounding leaves the final
                     // cumulative sum just under 1.
-                    int idx2 = Array.BinarySearch(cdfValsArr, u);
-                    if (idx2 < 0) idx2 = ~idx2;
-                    int tri = cdfFacesArr[WrMath.Clamp(idx2, 0, cdfFacesArr.Length - 1)];
+                    int cdfIdx = Array.BinarySearch(cdfValsArr, u);
+                    if (cdfIdx < 0) cdfIdx = ~cdfIdx;
+                    int tri = cdfFacesArr[WrMath.Clamp(cdfIdx, 0, cdfFacesArr.Length - 1)];
                     Point3d pa = verts[fA[tri]], pb = verts[fB[tri]], pc = verts[fC[tri]];
                     Vector3d na = norms[fA[tri]], nb = norms[fB[tri]], nc = norms[fC[tri]];
 
@@ -376,18 +376,18 @@ namespace WoollyRhino.HairTool
 
                     // Random point + interpolated normal on mesh face; a quad's ACD half is taken in
                     // proportion to its share of the quad's area.
-                    if (fIsQuad[tri] && rh.NextDouble() > TriArea(pa, pb, pc) / faceAreas[tri])
+                    if (fIsQuad[tri] && placeRng.NextDouble() > TriArea(pa, pb, pc) / faceAreas[tri])
                     {
-                        var lq = SampleTriangle(pa, pc, verts[fD[tri]],
-                                              na, nc, norms[fD[tri]], rh);
-                        start = lq.Item1;
-                        normal = lq.Item2;
+                        var acd = SampleTriangle(pa, pc, verts[fD[tri]],
+                                              na, nc, norms[fD[tri]], placeRng);
+                        start = acd.Item1;
+                        normal = acd.Item2;
                     }
                     else
                     {
-                        var lt = SampleTriangle(pa, pb, pc, na, nb, nc, rh);
-                        start = lt.Item1;
-                        normal = lt.Item2;
+                        var abc = SampleTriangle(pa, pb, pc, na, nb, nc, placeRng);
+                        start = abc.Item1;
+                        normal = abc.Item2;
                     }
 
                     // A zero interpolated normal (opposite vertex normals cancelling) cannot be
@@ -398,8 +398,8 @@ namespace WoollyRhino.HairTool
                     // Length varies by up to ±lenVar around len, floored at 1e-3 before being
                     // split into seg equal steps; e.g. len 1, lenVar 0.2, draw 0.75 gives 1.1
                     // total and 0.1375 per step with 8 segments.
-                    double segLen = Math.Max(len * (1.0 + lenVar * (re.NextDouble() * 2 - 1)), 1e-3) / seg;
-                    double phase = re.NextDouble() * Math.PI * 2;
+                    double segLen = Math.Max(len * (1.0 + lenVar * (shapeRng.NextDouble() * 2 - 1)), 1e-3) / seg;
+                    double phase = shapeRng.NextDouble() * Math.PI * 2;
                     Vector3d curlAxis = Vector3d.CrossProduct(normal,
                         Math.Abs(normal.Z) < 0.99 ? Vector3d.ZAxis : Vector3d.XAxis);
                     curlAxis.Unitize();
@@ -456,9 +456,9 @@ namespace WoollyRhino.HairTool
                         binorm.Unitize();
 
                         // Width tapers linearly from full at the root to zero at the tip.
-                        double frac = 1.0 - (double)v / (double)maxV;
+                        double frac = 1.0 - (double)v / maxV;
                         double hw = wid * 0.5 * frac;
-                        Color col = LerpColor(root, tip, (double)v / (double)maxV);
+                        Color col = LerpColor(root, tip, (double)v / maxV);
 
                         // Every spine point but the tip gets a left/right vertex pair; the tip
                         // gets one vertex, so the mesh has 2*maxV + 1 vertices and colours stay
@@ -522,7 +522,7 @@ namespace WoollyRhino.HairTool
             try
             {
             // Generate the initial preview
-            var initial = PreviewThread();
+            var initial = GenerateHair();
             if (initial.cancelled)
             {
                 RhinoApp.WriteLine("Cancelled.");
@@ -570,7 +570,7 @@ namespace WoollyRhino.HairTool
                 // Regeneration runs only when a geometry-affecting value actually changed.
                 if (OptionStateKey() != beforeKey)
                 {
-                    var regen = PreviewThread();
+                    var regen = GenerateHair();
                     if (regen.cancelled)
                     {
                         RhinoApp.WriteLine("Cancelled.");
@@ -682,7 +682,7 @@ namespace WoollyRhino.HairTool
             string matName = "FurHair_VertexColor";
             // Render content type id used to create the vertex-colour material; if creation
             // returns null a basic material with the mid colour is used.
-            Guid pluginId = new Guid("8CBED696-CAE0-4C62-8714-F11286134CFF");
+            Guid vertexColorTypeId = new Guid("8CBED696-CAE0-4C62-8714-F11286134CFF");
             RenderMaterial vcMat = null;
             // An existing material with the same name is reused so repeated runs do not pile up
             // copies.
@@ -690,7 +690,7 @@ namespace WoollyRhino.HairTool
                 if (mat.Name == matName) { vcMat = mat; break; }
             if (vcMat == null)
             {
-                vcMat = RenderContentType.NewContentFromTypeId(pluginId, doc) as RenderMaterial;
+                vcMat = RenderContentType.NewContentFromTypeId(vertexColorTypeId, doc) as RenderMaterial;
                 if (vcMat != null)
                 {
                     vcMat.Name = matName;
@@ -716,7 +716,7 @@ namespace WoollyRhino.HairTool
 
             // Store metadata for roundtrip editing
             var attr = new ObjectAttributes { LayerIndex = li };
-            attr.SetUserString("WoollyRhinoFur", "1");
+            attr.SetUserString(FurShadedConduit.FurMarker, "1");
 
             // Commit the preview mesh as the final output
             Guid guid = doc.Objects.AddMesh(hairPreview, attr);
