@@ -121,7 +121,7 @@ namespace WoollyRhino.CombTool
             _baseFaceNormals = new Vector3d[_baseMesh.Faces.Count];
             for (int fi = 0; fi < _baseFaceNormals.Length; fi++)
             {
-                Vector3d n = (Vector3d)_baseMesh.FaceNormals[fi];
+                Vector3d n = _baseMesh.FaceNormals[fi];
                 if (!n.Unitize()) n = Vector3d.ZAxis;
                 _baseFaceNormals[fi] = n;
             }
@@ -530,7 +530,7 @@ namespace WoollyRhino.CombTool
 
             // The nearest strand root within 120 px of the cursor stands in for the surface when
             // the base mesh is missed.
-            foreach ((int, int) e in grid.QueryList(px, py, 120.0))
+            foreach ((int, int) e in grid.QueryList(px, py, maxPx))
             {
                 int objIdx = e.Item1;
                 int si = e.Item2;
@@ -579,10 +579,10 @@ namespace WoollyRhino.CombTool
             Point3d camLoc = vp.CameraLocation;
             Vector3d camZ = vp.CameraZ;
 
-            double ray_dx = -camZ.X;
-            double ray_dy = -camZ.Y;
-            double ray_dz = -camZ.Z;
-            const double maxRadarPx2 = 10.0 * 10.0;
+            double rayDx = -camZ.X;
+            double rayDy = -camZ.Y;
+            double rayDz = -camZ.Z;
+            const double maxHoverPx2 = 10.0 * 10.0;
 
             List<(int, int)> nearby = grid.QueryList(px, py, 10.0);
 
@@ -596,14 +596,14 @@ namespace WoollyRhino.CombTool
                 {
                     double sdx = px - rs.X;
                     double sdy = py - rs.Y;
-                    if (sdx * sdx + sdy * sdy > maxRadarPx2)
+                    if (sdx * sdx + sdy * sdy > maxHoverPx2)
                         continue;
 
                     // Depth is distance along the view direction from the camera, so larger values
                     // lie farther from the camera.
-                    double depth = (rs.W.X - camLoc.X) * ray_dx +
-                                   (rs.W.Y - camLoc.Y) * ray_dy +
-                                   (rs.W.Z - camLoc.Z) * ray_dz;
+                    double depth = (rs.W.X - camLoc.X) * rayDx +
+                                   (rs.W.Y - camLoc.Y) * rayDy +
+                                   (rs.W.Z - camLoc.Z) * rayDz;
                     if (depth < nearestDepth)
                         nearestDepth = depth;
                 }
@@ -629,12 +629,12 @@ namespace WoollyRhino.CombTool
                 {
                     double sdx = px - rs.X;
                     double sdy = py - rs.Y;
-                    if (sdx * sdx + sdy * sdy > maxRadarPx2)
+                    if (sdx * sdx + sdy * sdy > maxHoverPx2)
                         continue;
 
-                    double depth = (rs.W.X - camLoc.X) * ray_dx +
-                                   (rs.W.Y - camLoc.Y) * ray_dy +
-                                   (rs.W.Z - camLoc.Z) * ray_dz;
+                    double depth = (rs.W.X - camLoc.X) * rayDx +
+                                   (rs.W.Y - camLoc.Y) * rayDy +
+                                   (rs.W.Z - camLoc.Z) * rayDz;
                     if (depth > depthThreshold)
                         continue;
 
@@ -658,13 +658,13 @@ namespace WoollyRhino.CombTool
             Point3d camLoc = vp.CameraLocation;
             Vector3d camZ = vp.CameraZ;
 
-            double ray_dx = -camZ.X;
-            double ray_dy = -camZ.Y;
-            double ray_dz = -camZ.Z;
+            double rayDx = -camZ.X;
+            double rayDy = -camZ.Y;
+            double rayDz = -camZ.Z;
 
-            return (p.X - camLoc.X) * ray_dx +
-                   (p.Y - camLoc.Y) * ray_dy +
-                   (p.Z - camLoc.Z) * ray_dz;
+            return (p.X - camLoc.X) * rayDx +
+                   (p.Y - camLoc.Y) * rayDy +
+                   (p.Z - camLoc.Z) * rayDz;
         }
 
         private static bool ViewPlanePoint(RhinoViewport vp, double px, double py, double depth, out Point3d world)
@@ -738,10 +738,7 @@ namespace WoollyRhino.CombTool
 
             _wasDragging = combing;
 
-            double cursorPx = px;
-            double cursorPy = py;
-
-            bool baseHit = ResolveHit(vp, cursorPx, cursorPy, out SurfaceHit baseHitInfo);
+            bool baseHit = ResolveHit(vp, px, py, out SurfaceHit baseHitInfo);
             double baseDepth = baseHit ? CameraDepth(vp, baseHitInfo.Point) : double.MaxValue;
             if (baseHit)
                 _lastBaseDepth = baseDepth;
@@ -761,7 +758,7 @@ namespace WoollyRhino.CombTool
                 Point3d hairPoint = Point3d.Unset;
                 double hairDepth = double.MaxValue;
                 if (gridForVp)
-                    hairFound = ResolveHairPoint(vp, cursorPx, cursorPy, RadiusWorld, out hairPoint, out hairDepth);
+                    hairFound = ResolveHairPoint(vp, px, py, RadiusWorld, out hairPoint, out hairDepth);
 
                 Point3d effCenter = Point3d.Unset;
                 Vector3d effNormal = vp.CameraDirection;
@@ -779,7 +776,7 @@ namespace WoollyRhino.CombTool
                     _lastBaseDepth = hairDepth;
                 }
                 else if (_lastOnHair && _smoothCenter.IsValid &&
-                         ViewPlanePoint(vp, cursorPx, cursorPy, CameraDepth(vp, _smoothCenter), out effCenter))
+                         ViewPlanePoint(vp, px, py, CameraDepth(vp, _smoothCenter), out effCenter))
                 {
                     effNormal = baseHit ? baseHitInfo.Normal : vp.CameraDirection;
                     effValid = true;
@@ -794,7 +791,7 @@ namespace WoollyRhino.CombTool
                 {
                     // The grid is built here because this fallback reads it directly.
                     EnsureGrid(vp);
-                    if (ResolveFromStrands(vp, cursorPx, cursorPy, out SurfaceHit fromStrand))
+                    if (ResolveFromStrands(vp, px, py, out SurfaceHit fromStrand))
                     {
                         effCenter = fromStrand.Point;
                         effNormal = fromStrand.Normal;
@@ -830,7 +827,7 @@ namespace WoollyRhino.CombTool
                 // depth, or at the mesh center's depth before any hit, so it keeps following the
                 // cursor.
                 double planeDepth = _lastBaseDepth > 1e-6 ? _lastBaseDepth : CameraDepth(vp, _baseCenter);
-                if (ViewPlanePoint(vp, cursorPx, cursorPy, planeDepth, out Point3d viewPlaneWorld))
+                if (ViewPlanePoint(vp, px, py, planeDepth, out Point3d viewPlaneWorld))
                 {
                     displayCenter = viewPlaneWorld;
                     displayNormal = vp.CameraDirection;
@@ -844,11 +841,11 @@ namespace WoollyRhino.CombTool
                 {
                     // While combing, the display center follows the brush center exactly; when
                     // hovering it is smoothed with a factor of 0.35.
-                    double stiff = combing ? 1.0 : DirSmoothing;
+                    double dispWeight = combing ? 1.0 : DirSmoothing;
                     if (!_dispCenter.IsValid)
                         _dispCenter = displayCenter;
                     else
-                        _dispCenter = _dispCenter + (displayCenter - _dispCenter) * stiff;
+                        _dispCenter = _dispCenter + (displayCenter - _dispCenter) * dispWeight;
                 }
                 else
                 {
@@ -870,8 +867,8 @@ namespace WoollyRhino.CombTool
                 if (rawDir.SquareLength > 1e-16)
                 {
                     Point2d pp = vp.WorldToClient(_prevHit);
-                    double dxPx = cursorPx - pp.X;
-                    double dyPx = cursorPy - pp.Y;
+                    double dxPx = px - pp.X;
+                    double dyPx = py - pp.Y;
                     double dPx = Math.Sqrt(dxPx * dxPx + dyPx * dyPx);
                     double tickDelta = (double)(tickNow - _prevTick) / Stopwatch.Frequency;
                     double speedPxSec = tickDelta > 1e-5 ? dPx / tickDelta : 0.0;
@@ -992,11 +989,11 @@ namespace WoollyRhino.CombTool
             double cx = cc.X;
             double cy = cc.Y;
 
-            double pxPerWorld = BrushConduit.PxToWorld(vp, center, 1.0);
+            double worldPerPx = BrushConduit.PxToWorld(vp, center, 1.0);
             // The search radius is converted to pixels and widened by BroadphasePad, so strands
             // whose roots fall outside the disc but whose bodies reach into it stay candidates.
             // When the scale is degenerate, a huge radius takes every strand.
-            double searchPx = pxPerWorld > 1e-9 ? worldR / pxPerWorld * BroadphasePad : 1.0e6;
+            double searchPx = worldPerPx > 1e-9 ? worldR / worldPerPx * BroadphasePad : 1.0e6;
 
             double strengthMult;
             if (job.Strength == StrengthMode.Constant)
@@ -1123,8 +1120,6 @@ namespace WoollyRhino.CombTool
                 if (brushScale < OcclusionEps)
                     return;
 
-                Vector3d localTarget = targetDirShared;
-
                 if (flattenMode)
                 {
                     Point3d sBase = sd.OrigPos[0];
@@ -1156,7 +1151,7 @@ namespace WoollyRhino.CombTool
                 {
                     // Combing moves at half the flatten rate for the same push. With PushStep 0.4,
                     // a constant strength of 1 and full falloff, the blend is 0.2 per job.
-                    double blend = pushBase * brushScale * 0.5;
+                    double blend = pushBase * brushScale * CombAlignRate;
                     if (blend > 1.0) blend = 1.0;
                     if (blend <= 0.0)
                         return;
@@ -1168,7 +1163,7 @@ namespace WoollyRhino.CombTool
                     if (L < 1e-9) return;
 
                     Vector3d n = nml;
-                    Vector3d target = localTarget;
+                    Vector3d target = targetDirShared;
 
                     if (baseMode)
                     {
@@ -1183,7 +1178,7 @@ namespace WoollyRhino.CombTool
                         }
                         n = ax;
 
-                        Vector3d tgtProj = localTarget - n * (localTarget * n);
+                        Vector3d tgtProj = targetDirShared - n * (targetDirShared * n);
                         if (tgtProj.SquareLength > 1e-14)
                         {
                             tgtProj.Unitize();
@@ -1195,11 +1190,11 @@ namespace WoollyRhino.CombTool
                         n = -n;
                     }
 
-                    const double alignRateRad = 0.20943951023931953; // 12 deg
+                    const double loftRad = CombLoftDeg * Math.PI / 180.0;
                     // The target is lifted off the surface by a fixed 12 degrees toward the
                     // normal, so combed strands lean along the stroke rather than lying flat. At a
                     // blend of 1 the tip sits 12 degrees above the tangent plane.
-                    Vector3d overshoot = target * Math.Cos(alignRateRad) + n * Math.Sin(alignRateRad);
+                    Vector3d overshoot = target * Math.Cos(loftRad) + n * Math.Sin(loftRad);
                     if (!overshoot.Unitize()) overshoot = target;
 
                     Vector3d curDir = sd.OrigPos[^1] + sd.TipOffset - root;

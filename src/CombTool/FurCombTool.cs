@@ -142,11 +142,11 @@ internal static class FurCombTool
         conduit.Enabled = true;
 
         // --- Modal command loop ---
-        var sizeOpt = new OptionDouble(_radiusWorld, diag * 0.0001, diag * 4.0);
-        var strOpt = new OptionDouble(_stiffness, 0.01, 1.0);
-        var multOpt = new OptionDouble(_strengthMult, 0.01, 20.0);
+        var radiusOpt = new OptionDouble(_radiusWorld, diag * 0.0001, diag * 4.0);
+        var stiffnessOpt = new OptionDouble(_stiffness, 0.01, 1.0);
+        var strengthMultOpt = new OptionDouble(_strengthMult, 0.01, 20.0);
         var ctrl = new CombController(doc, objects, baseMeshObj, conduit,
-                                      sizeOpt, strOpt, multOpt,
+                                      radiusOpt, stiffnessOpt, strengthMultOpt,
                                       (BrushEffect)_brushEffect,
                                       (StrengthMode)_strengthMode);
 
@@ -171,14 +171,14 @@ internal static class FurCombTool
                 var go = new GetOption();
                 go.SetCommandPrompt("Combing — drag to comb, or pick an option");
                 go.AcceptNothing(true);
-                go.AddOptionDouble("Radius", ref sizeOpt);
-                go.AddOptionDouble("Stiffness", ref strOpt);
-                go.AddOptionDouble("StrengthMult", ref multOpt);
+                go.AddOptionDouble("Radius", ref radiusOpt);
+                go.AddOptionDouble("Stiffness", ref stiffnessOpt);
+                go.AddOptionDouble("StrengthMult", ref strengthMultOpt);
                 go.AddOptionList("BrushEffect",
-                    new System.Collections.Generic.List<string> { "View", "Base", "Both", "Flatten" },
+                    new List<string> { "View", "Base", "Both", "Flatten" },
                     (int)ctrl.CurrentEffect);
                 go.AddOptionList("Strength",
-                    new System.Collections.Generic.List<string> { "Velocity", "Constant" },
+                    new List<string> { "Velocity", "Constant" },
                     (int)ctrl.CurrentStrength);
                 go.AddOption("Undo");
 
@@ -212,9 +212,9 @@ internal static class FurCombTool
         }
 
         // Persist the user's comb settings as future-session defaults.
-        _radiusWorld = sizeOpt.CurrentValue;
-        _stiffness = strOpt.CurrentValue;
-        _strengthMult = multOpt.CurrentValue;
+        _radiusWorld = radiusOpt.CurrentValue;
+        _stiffness = stiffnessOpt.CurrentValue;
+        _strengthMult = strengthMultOpt.CurrentValue;
         _brushEffect = (int)ctrl.CurrentEffect;              // preserved across sessions
         _strengthMode = (int)ctrl.CurrentStrength;           // preserved across sessions
 

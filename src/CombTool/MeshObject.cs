@@ -48,7 +48,7 @@ internal sealed class MeshObject
 
         int totalVerts = src.Vertices.Count;
         var vertsAll = new Point3d[totalVerts];
-        for (int i = 0; i < totalVerts; i++) { Point3f f = src.Vertices[i]; vertsAll[i] = new Point3d(f.X, f.Y, f.Z); }
+        for (int i = 0; i < totalVerts; i++) vertsAll[i] = src.Vertices[i];
 
         int totalFaces = src.Faces.Count;
         var faceArr = new MeshFace[totalFaces];
@@ -247,7 +247,7 @@ internal sealed class MeshObject
         foreach (int fi in faces)
         {
             MeshFace mf = fl[fi];
-            Point3d p0 = (Point3d)verts[mf.A], p1 = (Point3d)verts[mf.B], p2 = (Point3d)verts[mf.C];
+            Point3d p0 = verts[mf.A], p1 = verts[mf.B], p2 = verts[mf.C];
             Vector3d fn = Vector3d.CrossProduct(p1 - p0, p2 - p0);
 
             AccumulateVertex(acc, vs, ve, mf.A, fn);
@@ -256,7 +256,7 @@ internal sealed class MeshObject
 
             if (mf.IsQuad)
             {
-                Point3d p3 = (Point3d)verts[mf.D];
+                Point3d p3 = verts[mf.D];
                 // A quad is split along A–C into triangles ABC and ACD, and each half adds its own
                 // normal.
                 var fn2 = Vector3d.CrossProduct(p2 - p0, p3 - p0);

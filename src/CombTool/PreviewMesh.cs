@@ -42,7 +42,6 @@ internal sealed class PreviewMesh
         MeshVertexList vis = topo.Vertices;
         MeshVertexColorList? colors = topo.VertexColors;
         bool hasColors = colors is not null && colors.Count == vis.Count;
-        bool hasNormals = topo.Normals.Count == vis.Count;
 
         _previewStart = new int[sampled.Count];
         _previewCount = new int[sampled.Count];
@@ -74,7 +73,7 @@ internal sealed class PreviewMesh
                 int    vi = vs + i;
                 Point3f p = vis[vi];
                 _drawMesh.Vertices.Add(p.X, p.Y, p.Z);
-                _shadow[running + i] = new Point3f(p.X, p.Y, p.Z);
+                _shadow[running + i] = p;
                 vmap[vi] = running + i;
                 if (hasColors) _drawMesh.VertexColors.Add(colors![vi]);
             }
@@ -94,10 +93,7 @@ internal sealed class PreviewMesh
         }
 
         if (_drawMesh.Vertices.Count > 0)
-        {
-            if (hasNormals) _drawMesh.Normals.ComputeNormals();
-            else            _drawMesh.Normals.ComputeNormals();
-        }
+            _drawMesh.Normals.ComputeNormals();
     }
 
     /// <summary>Overwrites live positions for one strand and marks the preview slot dirty.</summary>

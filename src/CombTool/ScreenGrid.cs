@@ -8,7 +8,7 @@ namespace WoollyRhino.CombTool;
 //
 // Per-stroke uniform grid over strand tip screen coordinates for O(k) neighbour queries.
 
-/// <summary>Uniform screen-space grid built per ComputeJob submission.</summary>
+/// <summary>Uniform screen-space grid built per stroke.</summary>
 internal sealed class ScreenGrid
 {
     private readonly int _cellPx;
