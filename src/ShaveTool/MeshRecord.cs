@@ -102,18 +102,18 @@ internal sealed class MeshRecord
 
             // --- Pre-compute detection geometry ---
             // Root = midpoint of the first two vertices; Tip = vertex farthest from it.
-            Point3d firstPos = (Point3d)mesh.Vertices[compVerts[0]];
-            Point3d farPos   = (Point3d)mesh.Vertices[compVerts[1]];
+            Point3d firstPos = mesh.Vertices[compVerts[0]];
+            Point3d secondPos = mesh.Vertices[compVerts[1]];
             // Root is the midpoint of the two lowest-index vertices, e.g. vertices at (0,0,0) and
             // (0.02,0,0) give (0.01,0,0).
-            Point3d accentuatedMid = firstPos + (farPos - firstPos) * 0.5;
-            Point3d tipV = accentuatedMid;
+            Point3d rootMid = firstPos + (secondPos - firstPos) * 0.5;
+            Point3d tipV = rootMid;
             // Starts at -1 so that even a zero distance replaces it and tipV always gets a vertex.
             double  maxDist = -1;
             foreach (int vi in compVerts)
             {
-                Point3d p  = (Point3d)mesh.Vertices[vi];
-                double  dd = p.DistanceToSquared(accentuatedMid);
+                Point3d p  = mesh.Vertices[vi];
+                double  dd = p.DistanceToSquared(rootMid);
                 if (dd > maxDist) { maxDist = dd; tipV = p; }
             }
 
@@ -125,17 +125,17 @@ internal sealed class MeshRecord
             for (int si = 0; si < sampleFractions.Length; si++)
             {
                 double targetDist = span * sampleFractions[si];
-                Point3d best2 = accentuatedMid;
+                Point3d bestPt = rootMid;
                 double bestDiff = double.MaxValue;
                 foreach (int vi in compVerts)
                 {
-                    Point3d p = (Point3d)mesh.Vertices[vi];
+                    Point3d p = mesh.Vertices[vi];
                     // For span 2 the targets are 0, 0.66, 1.32 and 2; the first vertex with the
                     // smallest difference wins a tie.
-                    double d = Math.Abs(p.DistanceTo(accentuatedMid) - targetDist);
-                    if (d < bestDiff) { bestDiff = d; best2 = p; }
+                    double d = Math.Abs(p.DistanceTo(rootMid) - targetDist);
+                    if (d < bestDiff) { bestDiff = d; bestPt = p; }
                 }
-                samples[si] = best2;
+                samples[si] = bestPt;
             }
 
             // Spine: ordered ribbon centerline (≤ MaxSpinePts sparse points).
@@ -143,7 +143,7 @@ internal sealed class MeshRecord
 
             Strands.Add(new StrandRecord(localId++,
                 compVerts.ToArray(), strandFaces.ToArray(),
-                accentuatedMid, tipV, samples, spine));
+                rootMid, tipV, samples, spine));
         }
     }
 
@@ -181,7 +181,7 @@ internal sealed class MeshRecord
         var count = new int[maxDist + 1];
         foreach (var kv in dist)
         {
-            Point3d p = (Point3d)mesh.Vertices[kv.Key];
+            Point3d p = mesh.Vertices[kv.Key];
             sum[kv.Value]   += p;
             count[kv.Value]++;
         }

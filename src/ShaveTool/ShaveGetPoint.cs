@@ -99,7 +99,7 @@ internal sealed class ShaveGetPoint : GetPoint
     if (diag < 1.0e-9) diag = 1.0;
 
     // The radius is limited to between diag·1e-4 and four times the bounding-box diagonal.
-    OptRadius = new OptionDouble(radiusWorld, diag * OcclusionEps, diag * 4.0);
+    OptRadius = new OptionDouble(radiusWorld, diag * 1.0e-4, diag * 4.0);
     AddOptionDouble("Radius", ref OptRadius);
     AddOption("Undo");
 
@@ -172,14 +172,14 @@ internal sealed class ShaveGetPoint : GetPoint
     if (!haveHit) return false;
 
     hitPt = bestPt;
-    Point3d camLoc2 = vp.CameraLocation;
-    Vector3d camZ2 = vp.CameraZ;
+    Point3d camLoc = vp.CameraLocation;
+    Vector3d camZ = vp.CameraZ;
     // Signed distance along the view direction (-CameraZ). This is the same measure as
     // CameraDepth, so hit depths compare directly with hair sample depths.
     hitDepth =
-      (bestPt.X - camLoc2.X) * (-camZ2.X) +
-      (bestPt.Y - camLoc2.Y) * (-camZ2.Y) +
-      (bestPt.Z - camLoc2.Z) * (-camZ2.Z);
+      (bestPt.X - camLoc.X) * (-camZ.X) +
+      (bestPt.Y - camLoc.Y) * (-camZ.Y) +
+      (bestPt.Z - camLoc.Z) * (-camZ.Z);
     return true;
   }
 
@@ -227,7 +227,7 @@ internal sealed class ShaveGetPoint : GetPoint
     Vector3d tv = o - a;
     double u = (tv * p) * inv; if (u < 0 || u > 1) return false;
     Vector3d q = Vector3d.CrossProduct(tv, e1);
-    double v2 = (d * q) * inv; if (v2 < 0 || u + v2 > 1) return false;
+    double v = (d * q) * inv; if (v < 0 || u + v > 1) return false;
     // Hits at or behind the ray origin are rejected, so t is always positive when this returns
     // true.
     double tt = (e2 * q) * inv; if (tt < 1e-12) return false;
@@ -498,10 +498,10 @@ internal sealed class ShaveGetPoint : GetPoint
     camDir.Unitize();
     Point2d cCli = vp.WorldToClient(center);
     // World size of one pixel at the brush depth turns the radius into a screen-space query pad.
-    double pxPerWorld = ShaveBrushConduit.PxToWorld(vp, center, 1.0);
+    double worldPerPx = ShaveBrushConduit.PxToWorld(vp, center, 1.0);
     // Turns the world radius into pixels, padded by BroadphasePad for the grid query. If the pixel
     // size is degenerate, the pad becomes huge so nothing is culled.
-    double padPx = pxPerWorld > 1e-9 ? (R / pxPerWorld) * BroadphasePad : 1.0e6;
+    double padPx = worldPerPx > 1e-9 ? (R / worldPerPx) * BroadphasePad : 1.0e6;
 
     bool anyAdded = false;
 
