@@ -67,8 +67,7 @@ namespace WoollyRhino.FillTool
                 for (int i = 2; i < n; i++)
                 {
                     var d1 = pts[i] - pts[i-1]; d1.Unitize();
-                    var d2 = tipDir;
-                    dc += (d1 - d2).Length;
+                    dc += (d1 - tipDir).Length;
                 }
                 if (n > 2) spineCurls.Add(dc / (n - 2));
             }

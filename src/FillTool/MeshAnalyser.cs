@@ -151,7 +151,7 @@ namespace WoollyRhino.FillTool
             var spineLengths  = new List<double>(sampled.Count);
             var spineDroops   = new List<double>(sampled.Count);
             var spineCurls    = new List<double>(sampled.Count);
-            var beamLengths   = new List<double>(sampled.Count);
+            var ribbonWidths  = new List<double>(sampled.Count);
             var rootColors    = new List<System.Drawing.Color>(sampled.Count);
             var tipColors     = new List<System.Drawing.Color>(sampled.Count);
 
@@ -206,14 +206,14 @@ namespace WoollyRhino.FillTool
                 // spine has none, so it adds no curl sample.
                 if (vc > 2) spineCurls.Add(directionChange / (vc - 2));
 
-                // Beam length: distance between the first two chain vertices
+                // Ribbon width: distance between the first two chain vertices
                 var chain = OrderChain(comp, adj);
                 if (chain != null && chain.Count >= 2)
                 {
                     // This is the distance from a chain endpoint to its first neighbour, which
                     // across a ribbon is taken as the strand width.
                     double chainLen = ((Point3d)mesh.Vertices[chain[0]]).DistanceTo(mesh.Vertices[chain[1]]);
-                    if (chainLen > 1e-10) beamLengths.Add(chainLen);
+                    if (chainLen > 1e-10) ribbonWidths.Add(chainLen);
                 }
 
                 // Colors: vertex colors at root (last spine point) and tip (first)
@@ -235,7 +235,7 @@ namespace WoollyRhino.FillTool
             result.DiagMeanDroop    = spineDroops.Count  > 0 ? spineDroops.Average()  : 0;
             result.DiagMeanCurl     = spineCurls.Count   > 0 ? spineCurls.Average()   : 0;
 
-            //  Map to cage parameters 
+            //  Map to hair parameters 
 
             if (spineLengths.Count > 0)
             {
@@ -249,8 +249,8 @@ namespace WoollyRhino.FillTool
                 result.Curl = Round2(Math.Min(2.0, spineCurls.Average() / 2.0));
             if (spineDroops.Count > 0)
                 result.Gravity = Round2(Math.Min(5.0, spineDroops.Average() * 10.0));
-            if (beamLengths.Count > 0)
-                result.Width = Round2(Math.Max(0.0001, beamLengths.Average()));
+            if (ribbonWidths.Count > 0)
+                result.Width = Round2(Math.Max(0.0001, ribbonWidths.Average()));
             if (rootColors.Count > 0) result.RootColor = MeanColor(rootColors);
             if (tipColors.Count  > 0) result.TipColor  = MeanColor(tipColors);
             // Diagnostic: mean nearest-neighbour root distance and corresponding raw density.
@@ -357,9 +357,9 @@ namespace WoollyRhino.FillTool
                     (vs[f.A].Z + vs[f.B].Z + vs[f.C].Z) / 3.0);
             else
                 return new Point3d(
-                    (vs[f.A].X + vs[f.B].X + vs[f.C].X + vs[f.D].X) *PoissonFactor,
-                    (vs[f.A].Y + vs[f.B].Y + vs[f.C].Y + vs[f.D].Y) *PoissonFactor,
-                    (vs[f.A].Z + vs[f.B].Z + vs[f.C].Z + vs[f.D].Z) *PoissonFactor);
+                    (vs[f.A].X + vs[f.B].X + vs[f.C].X + vs[f.D].X) / 4.0,
+                    (vs[f.A].Y + vs[f.B].Y + vs[f.C].Y + vs[f.D].Y) / 4.0,
+                    (vs[f.A].Z + vs[f.B].Z + vs[f.C].Z + vs[f.D].Z) / 4.0);
         }
 
         /// <summary>

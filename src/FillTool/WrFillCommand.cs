@@ -43,7 +43,7 @@ namespace WoollyRhino.FillTool
             return;
 
         // Record selected IDs so they can be excluded from the base-surface pick.
-        var furIds = new System.Collections.Generic.HashSet<System.Guid>();
+        var furIds = new HashSet<Guid>();
         foreach (ObjRef selObjRef in existingGo.Objects())
             furIds.Add(selObjRef.ObjectId);
 
@@ -68,10 +68,10 @@ namespace WoollyRhino.FillTool
         // stamped settings. Vertex counts must still match, otherwise the
         // geometry has been edited/joined since creation and we fall back to
         // the averaging read.
-        bool exact = FurSettings.TryRead(furRhObj, out var o);
+        bool exact = FurSettings.TryRead(furRhObj, out var stamped);
         // The stamped VertCount is compared with the live mesh; any vertex-count change means the
         // settings may no longer describe the geometry.
-        if (exact && o.VertCount != furMesh.Vertices.Count)
+        if (exact && stamped.VertCount != furMesh.Vertices.Count)
         {
             exact = false;
             RhinoApp.WriteLine("FillFurStrands: source mesh was joined/edited since " +
@@ -81,7 +81,7 @@ namespace WoollyRhino.FillTool
             RhinoApp.WriteLine("FillFurStrands: using exact settings stamped by the " +
                                "source wrHair command.");
 
-        int vertsPerStrand = exact ? o.VertsPerStrand : desc.VertsPerStrand;
+        int vertsPerStrand = exact ? stamped.VertsPerStrand : desc.VertsPerStrand;
         if (!exact)
         {
             // A VertsPerStrand value stored on the object overrides the detected one.
@@ -89,23 +89,23 @@ namespace WoollyRhino.FillTool
             if (dictVps > 1) vertsPerStrand = dictVps;
         }
 
-        double strandsPerUnitSquared = exact ? o.Density      : desc.Density;
-        double length                = exact ? o.Length       : desc.Length;
-        double lengthVar             = exact ? o.LengthVar    : desc.LengthVar;
-        double curl                  = exact ? o.Curl         : desc.Curl;
-        double gravity               = exact ? o.Gravity      : desc.Gravity;
-        double strandWidth           = exact ? o.Width        : desc.Width;
-        int    segments              = exact ? o.Segments     : vertsPerStrand - 1;
+        double strandsPerUnitSquared = exact ? stamped.Density      : desc.Density;
+        double length                = exact ? stamped.Length       : desc.Length;
+        double lengthVar             = exact ? stamped.LengthVar    : desc.LengthVar;
+        double curl                  = exact ? stamped.Curl         : desc.Curl;
+        double gravity               = exact ? stamped.Gravity      : desc.Gravity;
+        double strandWidth           = exact ? stamped.Width        : desc.Width;
+        int    segments              = exact ? stamped.Segments     : vertsPerStrand - 1;
         // Seed is read from the shared FurHair section in every case and written back there below,
         // so this command and the hair command share one stored seed.
         int    seed                  = int.TryParse(stringTable.GetValue("FurHair","Seed"), out int sd) ? sd : 0;
-        int    ribbonMode            = exact ? o.RibbonMode
+        int    ribbonMode            = exact ? stamped.RibbonMode
                                              : (int.TryParse(stringTable.GetValue("FurHair","RibbonMode"), out int rm) ? rm : 2);
-        double windX  = exact ? o.WindX : 0.0;
-        double windY  = exact ? o.WindY : 0.0;
-        double windZ  = exact ? o.WindZ : 0.0;
-        Color rootColor = exact ? Color.FromArgb(o.RootArgb) : desc.RootColor;
-        Color tipColor  = exact ? Color.FromArgb(o.TipArgb)  : desc.TipColor;
+        double windX  = exact ? stamped.WindX : 0.0;
+        double windY  = exact ? stamped.WindY : 0.0;
+        double windZ  = exact ? stamped.WindZ : 0.0;
+        Color rootColor = exact ? Color.FromArgb(stamped.RootArgb) : desc.RootColor;
+        Color tipColor  = exact ? Color.FromArgb(stamped.TipArgb)  : desc.TipColor;
 
         // --- 2. Derive defaults ---
         BoundingBox furBBox = furMesh.GetBoundingBox(true);
@@ -114,14 +114,14 @@ namespace WoollyRhino.FillTool
         // positive.
         if (modelDiag < 1e-9) modelDiag = 1.0;
 
-        double defaultRadius  = double.TryParse(stringTable.GetValue("FillFur", "RadiusWorld"), out double rw)
+        double radiusWorld    = double.TryParse(stringTable.GetValue("FillFur", "RadiusWorld"), out double rw)
                                 ? rw : Math.Round(modelDiag * 0.05, 2);
-        if (defaultRadius <= 0) defaultRadius = 0.01;
+        if (radiusWorld <= 0) radiusWorld = 0.01;
 
-        double defaultDensityScale = double.TryParse(stringTable.GetValue("FillFur", "DensityScale"), out double ds)
+        double densityScale        = double.TryParse(stringTable.GetValue("FillFur", "DensityScale"), out double ds)
                                      ? ds : 1.0;
 
-        bool defaultJoin      = bool.TryParse(stringTable.GetValue("FillFur", "JoinToSource"), out bool dj) ? dj : true;
+        bool joinToSource     = bool.TryParse(stringTable.GetValue("FillFur", "JoinToSource"), out bool dj) ? dj : true;
 
         // --- 3. Pick base surface/mesh to paint onto ---
         // Surfaces, polysurfaces and meshes are accepted; the selected fur
@@ -131,7 +131,7 @@ namespace WoollyRhino.FillTool
         baseGo.GeometryFilter = ObjectType.Surface | ObjectType.Brep | ObjectType.Mesh;
         baseGo.SubObjectSelect = false;
         // Fur meshes picked in step 1 cannot also serve as the base to paint on.
-        baseGo.SetCustomGeometryFilter((Rhino.DocObjects.RhinoObject rhObj, Rhino.Geometry.GeometryBase geom, Rhino.Geometry.ComponentIndex ci) =>
+        baseGo.SetCustomGeometryFilter((RhinoObject rhObj, GeometryBase geom, ComponentIndex ci) =>
         {
             return !furIds.Contains(rhObj.Id); // reject selected fur meshes
         });
@@ -140,7 +140,7 @@ namespace WoollyRhino.FillTool
         // operator adjust any parameter before picking.
         OptionInteger    optVertPerStrand = new OptionInteger(vertsPerStrand, 2, 256);
         OptionDouble     optDensity       = new OptionDouble(strandsPerUnitSquared, 0.001, 100000);
-        OptionDouble     optDensityScale  = new OptionDouble(defaultDensityScale, 0.01, 100);
+        OptionDouble     optDensityScale  = new OptionDouble(densityScale, 0.01, 100);
         OptionDouble     optLength        = new OptionDouble(length, 0.001, 1000);
         OptionDouble     optLengthVar     = new OptionDouble(lengthVar, 0.0, 1.0);
         OptionDouble     optCurl          = new OptionDouble(curl, 0.0, 100);
@@ -153,8 +153,8 @@ namespace WoollyRhino.FillTool
         OptionDouble     optWindZ         = new OptionDouble(windZ, -1000, 1000);
         OptionColor      optRootColor     = new OptionColor(rootColor);
         OptionColor      optTipColor      = new OptionColor(tipColor);
-        OptionDouble     optRadius        = new OptionDouble(defaultRadius, modelDiag * 0.0001, modelDiag * 4);
-        OptionToggle     optJoin          = new OptionToggle(defaultJoin, "Separate", "JoinToSource");
+        OptionDouble     optRadius        = new OptionDouble(radiusWorld, modelDiag * 0.0001, modelDiag * 4);
+        OptionToggle     optJoin          = new OptionToggle(joinToSource, "Separate", "JoinToSource");
 
         baseGo.AddOptionInteger("VertsPerStrand", ref optVertPerStrand, "Vertices per strand (detected)");
         baseGo.AddOptionDouble ("Density",        ref optDensity,       "Hairs per unit area (estimated)");
@@ -190,7 +190,7 @@ namespace WoollyRhino.FillTool
         segments                = vertsPerStrand - 1;
         strandsPerUnitSquared   = optDensity.CurrentValue;
         length                  = optLength.CurrentValue;
-        defaultDensityScale     = optDensityScale.CurrentValue;
+        densityScale            = optDensityScale.CurrentValue;
         lengthVar               = optLengthVar.CurrentValue;
         curl                    = optCurl.CurrentValue;
         gravity                 = optGravity.CurrentValue;
@@ -202,8 +202,8 @@ namespace WoollyRhino.FillTool
         windZ                   = optWindZ.CurrentValue;
         rootColor               = optRootColor.CurrentValue;
         tipColor                = optTipColor.CurrentValue;
-        defaultRadius           = optRadius.CurrentValue;
-        defaultJoin             = optJoin.CurrentValue;
+        radiusWorld             = optRadius.CurrentValue;
+        joinToSource            = optJoin.CurrentValue;
 
         Mesh baseMesh = GeomToMesh(baseGo.Object(0).Geometry());
         if (baseMesh == null)
@@ -223,21 +223,21 @@ namespace WoollyRhino.FillTool
         var ap = AreaMassProperties.Compute(baseMesh);
         if (ap != null) baseArea = ap.Area;
         RhinoApp.WriteLine($"FillFurStrands: base area = {baseArea:F3} unit²  ->  " +
-            $"~{(int)(baseArea * strandsPerUnitSquared * defaultDensityScale)} strands at full coverage " +
-            $"(density {strandsPerUnitSquared:F2} × scale {defaultDensityScale:F2}).");
+            $"~{(int)(baseArea * strandsPerUnitSquared * densityScale)} strands at full coverage " +
+            $"(density {strandsPerUnitSquared:F2} × scale {densityScale:F2}).");
 
         // Strands are counted from the vertex count: a ribbon strand has a vertex pair per spine point
         // and one tip vertex, 2 * vertsPerStrand - 1 in all.
         RhinoApp.WriteLine($"FillFurStrands: {furMesh.Vertices.Count / (2 * vertsPerStrand - 1)} existing strands, " +
             $"VertsPerStrand={vertsPerStrand}, baseMesh faces={baseMesh.Faces.Count}, " +
-            $"DensityScale={defaultDensityScale}, Join={defaultJoin}.");
+            $"DensityScale={densityScale}, Join={joinToSource}.");
 
         // Persist fill settings
         stringTable.SetString("FillFur", "VertsPerStrand", vertsPerStrand.ToString());
         stringTable.SetString("FurHair",  "Seed",           seed.ToString());
-        stringTable.SetString("FillFur",  "RadiusWorld",    defaultRadius.ToString());
-        stringTable.SetString("FillFur",  "DensityScale",   defaultDensityScale.ToString());
-        stringTable.SetString("FillFur",  "JoinToSource",   defaultJoin.ToString());
+        stringTable.SetString("FillFur",  "RadiusWorld",    radiusWorld.ToString());
+        stringTable.SetString("FillFur",  "DensityScale",   densityScale.ToString());
+        stringTable.SetString("FillFur",  "JoinToSource",   joinToSource.ToString());
 
         // --- 4. Pre-compute per-face data ---
         int faceCount = baseMesh.Faces.Count;
@@ -248,18 +248,18 @@ namespace WoollyRhino.FillTool
             MeshFace f = baseMesh.Faces[fi];
             var verts  = baseMesh.Vertices;
 
-            // Vertex coordinates are single precision; the first term is cast so that the sum
-            // stays in float before the division by 4 or 3.
+            // Vertex coordinates are single precision, so the sum stays in float before the
+            // division by 4 or 3.
             if (!f.IsTriangle)
                 faceRecs[fi].Centroid = new Point3d(
-                    ((float)verts[f.A].X + verts[f.B].X + verts[f.C].X + verts[f.D].X) / 4.0,
-                    ((float)verts[f.A].Y + verts[f.B].Y + verts[f.C].Y + verts[f.D].Y) / 4.0,
-                    ((float)verts[f.A].Z + verts[f.B].Z + verts[f.C].Z + verts[f.D].Z) / 4.0);
+                    (verts[f.A].X + verts[f.B].X + verts[f.C].X + verts[f.D].X) / 4.0,
+                    (verts[f.A].Y + verts[f.B].Y + verts[f.C].Y + verts[f.D].Y) / 4.0,
+                    (verts[f.A].Z + verts[f.B].Z + verts[f.C].Z + verts[f.D].Z) / 4.0);
             else
                 faceRecs[fi].Centroid = new Point3d(
-                    ((float)verts[f.A].X + verts[f.B].X + verts[f.C].X) / 3.0,
-                    ((float)verts[f.A].Y + verts[f.B].Y + verts[f.C].Y) / 3.0,
-                    ((float)verts[f.A].Z + verts[f.B].Z + verts[f.C].Z) / 3.0);
+                    (verts[f.A].X + verts[f.B].X + verts[f.C].X) / 3.0,
+                    (verts[f.A].Y + verts[f.B].Y + verts[f.C].Y) / 3.0,
+                    (verts[f.A].Z + verts[f.B].Z + verts[f.C].Z) / 3.0);
 
             // Face normals are the unitized sum of vertex normals; they serve for back-face
             // culling and as a fallback normal when NormalAt gives a zero vector.
@@ -273,12 +273,12 @@ namespace WoollyRhino.FillTool
 
         // --- 5. Interactive brush loop ---
         List<StrandData> newStrands = new List<StrandData>();
-        var brushConduit = new FillBrushConduit(newStrands) { RadiusWorld = defaultRadius };
+        var brushConduit = new FillBrushConduit(newStrands) { RadiusWorld = radiusWorld };
         brushConduit.Enabled = true;
 
         var gp = new FillGetPoint(
             doc, baseMesh, faceRecs, newStrands, brushConduit,
-            defaultRadius, strandsPerUnitSquared, defaultDensityScale,
+            radiusWorld, strandsPerUnitSquared, densityScale,
             length, lengthVar, curl, segments, gravity, strandWidth,
             rootColor, tipColor, ribbonMode,
             new Vector3d(windX, windY, windZ),
@@ -324,14 +324,12 @@ namespace WoollyRhino.FillTool
 
         StrandData[] strandArr = newStrands.ToArray();
         Mesh[]       ribbonArr = new Mesh[strandArr.Length];
-        double widthLocal        = strandWidth;
-        int    ribbonModeLocal   = ribbonMode;
 
         // Each index writes only its own slot in ribbonArr, so the parallel loop needs no lock;
         // null slots from strands with fewer than two points are skipped below.
-        System.Threading.Tasks.Parallel.For(0, strandArr.Length, i =>
+        Parallel.For(0, strandArr.Length, i =>
         {
-            ribbonArr[i] = BuildRibbon(strandArr[i], widthLocal, ribbonModeLocal);
+            ribbonArr[i] = BuildRibbon(strandArr[i], strandWidth, ribbonMode);
         });
 
         Mesh newStrandsMesh = new Mesh();
@@ -346,8 +344,6 @@ namespace WoollyRhino.FillTool
         // the app reverts the whole fill.
         uint undoRecord = doc.BeginUndoRecord("Fill Fur Strands");
 
-        int vertPerStrand = vertsPerStrand;
-
         // Build the exact FurSettings block — lossless round-trip via FurSettings.
         var fs = new FurSettings
         {
@@ -359,7 +355,7 @@ namespace WoollyRhino.FillTool
             Density       = strandsPerUnitSquared,   // description density (pre-scale)
             Segments      = segments,
             RibbonMode    = ribbonMode,
-            VertsPerStrand = vertPerStrand,
+            VertsPerStrand = vertsPerStrand,
             RootArgb      = rootColor.ToArgb(),
             TipArgb       = tipColor.ToArgb(),
             WindX         = windX,
@@ -369,7 +365,7 @@ namespace WoollyRhino.FillTool
 
         // Join replaces the first picked fur mesh with a copy holding its old strands followed by
         // the new ones; other picked fur meshes are left alone.
-        if (defaultJoin)
+        if (joinToSource)
         {
             Mesh combined = furMesh.DuplicateMesh();
             combined.Append(newStrandsMesh);
@@ -387,15 +383,14 @@ namespace WoollyRhino.FillTool
                 replacedRhObj.CommitChanges();
             }
             RhinoApp.WriteLine($"FillFurStrands: Joined {newStrands.Count} strand(s) into source. " +
-                               $"Total: {combined.Vertices.Count / (2 * vertPerStrand - 1)} strands.");
+                               $"Total: {combined.Vertices.Count / (2 * vertsPerStrand - 1)} strands.");
         }
         else
         {
             // A separate mesh copies the source object's attributes (layer, colour and so on),
             // then takes a new settings stamp whose VertCount counts only the new strands.
-            ObjectAttributes newAttrs = furRhObj?.Attributes.Duplicate()
-                                        ?? new ObjectAttributes();
-            ObjectAttributes attrs = newAttrs;
+            ObjectAttributes attrs = furRhObj?.Attributes.Duplicate()
+                                     ?? new ObjectAttributes();
 
             fs.VertCount = newStrandsMesh.Vertices.Count;
             fs.Write(attrs);
@@ -444,9 +439,9 @@ namespace WoollyRhino.FillTool
 
             // Width falls linearly from full at the root to zero at the tip, which is why the last
             // point is one vertex and not a pair.
-            double taper     = 1.0 - (double)k / (double)last;
+            double taper     = 1.0 - (double)k / last;
             double halfWidth = width * 0.5 * taper;
-            Color  col       = LerpColor(sd.Root, sd.Tip, (double)k / (double)last);
+            Color  col       = LerpColor(sd.Root, sd.Tip, (double)k / last);
 
             if (k < last)
             {
@@ -643,13 +638,13 @@ namespace WoollyRhino.FillTool
                 if (_faceRecs[fi].Normal * camDir > 1e-6) continue;
 
                 MeshFace f = mesh.Faces[fi];
-                if (RayTri(o, d, (Point3d)verts[f.A], (Point3d)verts[f.B], (Point3d)verts[f.C],
+                if (RayTri(o, d, verts[f.A], verts[f.B], verts[f.C],
                            out double ta, out Point3d pa))
                     hits.Add((ta, fi, pa));
                 // Quads are split along the A–C diagonal into triangles ABC and ACD; both halves
                 // report the same face index, so a quad can add two entries only if the ray lies
                 // on the shared edge.
-                if (f.IsQuad && RayTri(o, d, (Point3d)verts[f.A], (Point3d)verts[f.C], (Point3d)verts[f.D],
+                if (f.IsQuad && RayTri(o, d, verts[f.A], verts[f.C], verts[f.D],
                            out double tb, out Point3d pb))
                     hits.Add((tb, fi, pb));
             }
@@ -689,7 +684,7 @@ namespace WoollyRhino.FillTool
             RadiusWorld  = _optRadius.CurrentValue;
             DensityScale = _optDensityScale.CurrentValue;
 
-            Rhino.Display.RhinoViewport vp = e.Viewport;
+            RhinoViewport vp = e.Viewport;
             bool lmbDown = e.LeftButtonDown;
 
             if (lmbDown && !_lmbWasDown)
@@ -740,7 +735,7 @@ namespace WoollyRhino.FillTool
         }
 
         private bool ResolveBrushCenter(
-            Rhino.Display.RhinoViewport vp, int mx, int my,
+            RhinoViewport vp, int mx, int my,
             out Point3d hitPt, out Vector3d hitNormal)
         {
             hitPt     = Point3d.Unset;
@@ -819,10 +814,10 @@ namespace WoollyRhino.FillTool
             for (int fi = 0; fi < mesh.Faces.Count; fi++)
             {
                 MeshFace f = mesh.Faces[fi];
-                if (RayTri(o, d, (Point3d)verts[f.A], (Point3d)verts[f.B], (Point3d)verts[f.C],
+                if (RayTri(o, d, verts[f.A], verts[f.B], verts[f.C],
                            out double ta, out Point3d pa))
                     hits.Add((ta, fi, pa));
-                if (f.IsQuad && RayTri(o, d, (Point3d)verts[f.A], (Point3d)verts[f.C], (Point3d)verts[f.D],
+                if (f.IsQuad && RayTri(o, d, verts[f.A], verts[f.C], verts[f.D],
                            out double tb, out Point3d pb))
                     hits.Add((tb, fi, pb));
             }
@@ -897,7 +892,7 @@ namespace WoollyRhino.FillTool
         }
 
         // Spawn Poisson-accumulated strands within the brush disk.
-        private void Scatter(Point3d center, Vector3d centerN, Rhino.Display.RhinoViewport vp)
+        private void Scatter(Point3d center, Vector3d centerN, RhinoViewport vp)
         {
             double r = RadiusWorld;
             if (r <= 1e-9) return;
@@ -937,13 +932,13 @@ namespace WoollyRhino.FillTool
 
             for (int i = 0; i < spawnCount; i++)
             {
-                double angle2 = _rng.NextDouble() * Math.PI * 2.0;
+                double angle = _rng.NextDouble() * Math.PI * 2.0;
                 // Uniform disk: sqrt on radius
                 double rDist  = Math.Sqrt(_rng.NextDouble()) * r;
 
                 Point3d sp = center
-                             + u * (Math.Cos(angle2) * rDist)
-                             + v * (Math.Sin(angle2) * rDist);
+                             + u * (Math.Cos(angle) * rDist)
+                             + v * (Math.Sin(angle) * rDist);
 
                 // Points are sampled on the flat tangent disk and then projected back onto the
                 // mesh; the 1.5·r search limit and the 1.05·r check below drop projections that
@@ -1002,7 +997,7 @@ namespace WoollyRhino.FillTool
 
             for (int i = 0; i < _segments; i++)
             {
-                double t    = (double)(i + 1) / (double)_segments;
+                double t    = (double)(i + 1) / _segments;
                 // Curl grows linearly and gravity quadratically with t along the strand, so the
                 // root leaves along the surface normal and the bending builds towards the tip.
                 // Each direction is unitized, so every segment keeps length segLen and the total
@@ -1026,10 +1021,10 @@ namespace WoollyRhino.FillTool
     // ------------------------------------------------------------------
     private class FillBrushConduit : DisplayConduit
     {
-        private static readonly Color CA = Color.FromArgb(220,  80, 200,  80);
-        private static readonly Color CI = Color.FromArgb(180, 130, 230, 130);
-        private static readonly Color CC = Color.FromArgb(200, 160, 230, 160);
-        private static readonly Color CS = Color.FromArgb(180, 120, 230, 120);
+        private static readonly Color CircleActive = Color.FromArgb(220,  80, 200,  80);
+        private static readonly Color CircleIdle   = Color.FromArgb(180, 130, 230, 130);
+        private static readonly Color CrossCol     = Color.FromArgb(200, 160, 230, 160);
+        private static readonly Color StrandCol    = Color.FromArgb(180, 120, 230, 120);
 
         private readonly List<StrandData> _strands;
 
@@ -1098,7 +1093,7 @@ namespace WoollyRhino.FillTool
             // Preview draws only a root-to-tip line per strand, not the ribbon; the ribbons are
             // built once at commit time.
             for (int i = 0; i < _hlCount; i++)
-                e.Display.DrawLine(buf[i], bufB[i], CS, 1);
+                e.Display.DrawLine(buf[i], bufB[i], StrandCol, 1);
 
             if (!BrushCenter.IsValid) return;
 
@@ -1113,19 +1108,19 @@ namespace WoollyRhino.FillTool
             var circlePlane = new Plane(BrushCenter, camDir);
 
             e.Display.DrawCircle(new Circle(circlePlane, r),
-                                 IsActive ? CA : CI, 2);
+                                 IsActive ? CircleActive : CircleIdle, 2);
 
             double cross = r * 0.12;
             e.Display.DrawLine(BrushCenter - circlePlane.XAxis * cross,
-                               BrushCenter + circlePlane.XAxis * cross, CC, 1);
+                               BrushCenter + circlePlane.XAxis * cross, CrossCol, 1);
             e.Display.DrawLine(BrushCenter - circlePlane.YAxis * cross,
-                               BrushCenter + circlePlane.YAxis * cross, CC, 1);
+                               BrushCenter + circlePlane.YAxis * cross, CrossCol, 1);
 
             e.Display.DrawPoint(BrushCenter, PointStyle.X, 5,
                                 Color.FromArgb(200, 200, 255, 120));
         }
 
-        public static double PxToWorld(Rhino.Display.RhinoViewport vp, Point3d anchor, double px)
+        public static double PxToWorld(RhinoViewport vp, Point3d anchor, double px)
         {
             // Perspective-correct world width of px screen pixels at depth `anchor`.
             var origin = vp.WorldToClient(anchor);
@@ -1137,30 +1132,30 @@ namespace WoollyRhino.FillTool
             // Perpendicular distance from camera to the plane through `anchor`.
             double perpDist = Math.Max(1e-6, (anchor - camLoc) * -camZ);
 
-            Line lo, lu;
-            if (vp.GetFrustumLine((int)origin.X, (int)origin.Y, out lo)
-                && vp.GetFrustumLine((int)origin.X + (int)px, (int)origin.Y, out lu))
+            Line ray0, ray1;
+            if (vp.GetFrustumLine((int)origin.X, (int)origin.Y, out ray0)
+                && vp.GetFrustumLine((int)origin.X + (int)px, (int)origin.Y, out ray1))
             {
-                Vector3d rayO = lo.Direction; rayO.Unitize();
-                Vector3d rayU = lu.Direction; rayU.Unitize();
-                double cosO = rayO * -camZ;
-                double cosU = rayU * -camZ;
-                if (cosO > 1e-6 && cosU > 1e-6)
+                Vector3d d0 = ray0.Direction; d0.Unitize();
+                Vector3d d1 = ray1.Direction; d1.Unitize();
+                double cos0 = d0 * -camZ;
+                double cos1 = d1 * -camZ;
+                if (cos0 > 1e-6 && cos1 > 1e-6)
                 {
                     // Each frustum ray is extended to the plane through the anchor at right angles
                     // to the view axis; the gap between the two hits is the world width of px
                     // pixels at that depth.
-                    Point3d ptO = lo.From + rayO * (perpDist / cosO);
-                    Point3d ptU = lu.From + rayU * (perpDist / cosU);
-                    double w = ptO.DistanceTo(ptU);
+                    Point3d p0 = ray0.From + d0 * (perpDist / cos0);
+                    Point3d p1 = ray1.From + d1 * (perpDist / cos1);
+                    double w = p0.DistanceTo(p1);
                     if (w > 1e-10) return w;
                 }
             }
 
             // Fallback (should rarely fire — GetFrustumLine covers normal cases).
-            var wContr = vp.WorldToClient(anchor);
-            var xContr = vp.WorldToClient(anchor + vp.ConstructionPlane().XAxis);
-            double clientDist = Math.Sqrt(Math.Pow(xContr.X - wContr.X, 2) + Math.Pow(xContr.Y - wContr.Y, 2));
+            var anchorPx = vp.WorldToClient(anchor);
+            var axisPx = vp.WorldToClient(anchor + vp.ConstructionPlane().XAxis);
+            double clientDist = Math.Sqrt(Math.Pow(axisPx.X - anchorPx.X, 2) + Math.Pow(axisPx.Y - anchorPx.Y, 2));
             // The fallback measures how many pixels one construction-plane X unit spans at the
             // anchor and divides; it returns 1.0 if that span is under 0.001 pixels.
             return clientDist > 0.001 ? px / clientDist : 1.0;
