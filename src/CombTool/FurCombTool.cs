@@ -106,10 +106,10 @@ internal static class FurCombTool
                 roots.Add(s.OrigPos[0]);
 
         // --- Base mesh: auto-detect, or ask the user to pick ---
-        Mesh baseMeshObj = AcquireBase(doc, furIds, roots, out string baseLabel);
-        if (baseMeshObj == null) { RhinoApp.WriteLine("CombFurStrands: No base — cancelled."); return; }
+        Mesh baseMesh = AcquireBase(doc, furIds, roots, out string baseLabel);
+        if (baseMesh == null) { RhinoApp.WriteLine("CombFurStrands: No base — cancelled."); return; }
         // Base meshes without normals get them here before the controller uses them.
-        if (baseMeshObj.Normals.Count == 0) baseMeshObj.Normals.ComputeNormals();
+        if (baseMesh.Normals.Count == 0) baseMesh.Normals.ComputeNormals();
 
         RhinoApp.WriteLine($"CombFurStrands: Base = {baseLabel}.");
         doc.Objects.UnselectAll();
@@ -125,7 +125,7 @@ internal static class FurCombTool
         //
         // Size, Stiffness and the other settings persist across sessions. The -1
         // sentinel covers only the unset state: 5%-of-diagonal fallback one time.
-        double diag = baseMeshObj.GetBoundingBox(accurate: true).Diagonal.Length;
+        double diag = baseMesh.GetBoundingBox(accurate: true).Diagonal.Length;
         // A degenerate base (all points coincident) would make every size bound zero. A unit
         // diagonal keeps the option range usable.
         if (diag < 1e-9) diag = 1.0;
@@ -145,7 +145,7 @@ internal static class FurCombTool
         var radiusOpt = new OptionDouble(_radiusWorld, diag * 0.0001, diag * 4.0);
         var stiffnessOpt = new OptionDouble(_stiffness, 0.01, 1.0);
         var strengthMultOpt = new OptionDouble(_strengthMult, 0.01, 20.0);
-        var ctrl = new CombController(doc, objects, baseMeshObj, conduit,
+        var ctrl = new CombController(doc, objects, baseMesh, conduit,
                                       radiusOpt, stiffnessOpt, strengthMultOpt,
                                       (BrushEffect)_brushEffect,
                                       (StrengthMode)_strengthMode);

@@ -57,8 +57,8 @@ internal sealed class ScreenGrid
         // Compute once per frame; used for tip and ring depths.
         Point3d camPos = vp.CameraLocation;
         // CameraZ points backward, so it is negated to measure depth forward from the camera.
-        Vector3d am = vp.CameraZ; // camera backward
-        double acx = -am.X, acy = -am.Y, acz = -am.Z;
+        Vector3d camBack = vp.CameraZ;
+        double viewX = -camBack.X, viewY = -camBack.Y, viewZ = -camBack.Z;
 
         // Local dedup set reused across strands — bucket each strand in the cells
         // under its tip, root and every ring tip, each cell at most once.
@@ -79,7 +79,7 @@ internal sealed class ScreenGrid
                 Point2d sR = vp.WorldToClient(R);
                 st[gi]  = new ScreenPt { X = (float)sO.X, Y = (float)sO.Y };
                 srt[gi] = new ScreenPt { X = (float)sR.X, Y = (float)sR.Y };
-                d[gi]   = (O.X - camPos.X) * acx + (O.Y - camPos.Y) * acy + (O.Z - camPos.Z) * acz;
+                d[gi]   = (O.X - camPos.X) * viewX + (O.Y - camPos.Y) * viewY + (O.Z - camPos.Z) * viewZ;
 
                 // Per-ring samples — sampled at ring tips.
                 int n     = sd.OrigPos.Length;
@@ -96,7 +96,7 @@ internal sealed class ScreenGrid
                     int  idx  = (lock_ + r * ring) + (ring - 1); if (idx > n - 1) idx = n - 1;
                     var  p    = sd.OrigPos[idx];
                     Point2d sp = vp.WorldToClient(p);
-                    double rd = (p.X - camPos.X) * acx + (p.Y - camPos.Y) * acy + (p.Z - camPos.Z) * acz;
+                    double rd = (p.X - camPos.X) * viewX + (p.Y - camPos.Y) * viewY + (p.Z - camPos.Z) * viewZ;
                     rs[r] = new RingSample
                     {
                         X = (float)sp.X, Y = (float)sp.Y, Depth = (float)rd,
