@@ -102,7 +102,7 @@ internal sealed class MeshObject
         var strandsArr   = new StrandData[nComps];
 
         // Workers write to separate slots of preallocated arrays, so no locking is needed here.
-        System.Threading.Tasks.Parallel.For(
+        Parallel.For(
             0, nComps,
             ci =>
             {
