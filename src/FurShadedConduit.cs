@@ -36,8 +36,10 @@ public sealed class FurShadedConduit : DisplayConduit
             // Selected objects are skipped, which leaves their appearance to Rhino's own selection
             // drawing.
             if (ro == null || ro.IsDeleted || ro.IsHidden || ro.IsSelected(false) != 0) continue;
-            // Objects on a layer that is turned off are not drawn either.
-            if (doc.Layers[ro.Attributes.LayerIndex] is Layer objLayer && !objLayer.IsVisible) continue;
+            // The layer is looked up by its index from the object attributes; objects on a layer
+            // that is turned off are not drawn either.
+            Layer layer = doc.Layers[ro.Attributes.LayerIndex];
+            if (layer != null && !layer.IsVisible) continue;
             // Only meshes that carry vertex colours are drawn; anything else has nothing for
             // false-colour drawing to show.
             if (!(ro.Geometry is Rhino.Geometry.Mesh m) || m.VertexColors.Count == 0) continue;
@@ -47,9 +49,7 @@ public sealed class FurShadedConduit : DisplayConduit
             bool isFur = ro.Attributes.GetUserString(FurMarker) == "1";
             if (!isFur)
             {
-                // The layer is looked up by its index from the object attributes and compared by
-                // exact, case-sensitive name.
-                Layer layer = doc.Layers[ro.Attributes.LayerIndex];
+                // The layer is compared by exact, case-sensitive name.
                 if (layer == null || layer.Name != FurLayer) continue;
             }
 
